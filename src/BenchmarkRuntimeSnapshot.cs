@@ -33,7 +33,9 @@ internal sealed class BenchmarkPhaseResult
     /// </summary>
     public double AvgFps = -1;
     public double OnePercentLowFps = -1;
+    public double PointOnePercentLowFps = -1;
     public double FrametimeStdDevMs = -1;
+    public double ElapsedSeconds;
     public double[] FrametimeMs = Array.Empty<double>();
     public bool FrametimeCaptured;
     public int RenderProcessId;

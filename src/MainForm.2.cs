@@ -145,7 +145,7 @@ internal sealed partial class MainForm : Form
         TopMost = _alwaysOnTopCheck.Checked;
 
         var systemCheckButton = MakeSmallButton(new Point(17, systemCheckY), new Size(155, 30), "시스템 점검");
-        systemCheckButton.Click += (_, _) => RunSystemCheck(showDialog: false, includePeripherals: true, returnToTrayOnClose: false);
+        systemCheckButton.Click += (_, _) => RunSystemCheck(false, true, false);
         _detailToolTip.SetToolTip(systemCheckButton, "게임에 영향을 줄 수 있는 시스템 설정과 충돌 항목을 확인합니다.");
 
         var receiptButton = MakeSmallButton(new Point(183, systemCheckY), new Size(155, 30), "최적화 내역 보기");
@@ -268,7 +268,7 @@ internal sealed partial class MainForm : Form
         TopMost = _alwaysOnTopCheck.Checked;
 
         _publicDashboard.SystemCheckButton.Click += (_, _) =>
-            RunSystemCheck(showDialog: false, includePeripherals: true, returnToTrayOnClose: false);
+            RunSystemCheck(false, true, false);
         _publicDashboard.ReceiptButton.Click += (_, _) => OpenOptimizationReceipt();
         _publicDashboard.DriverButton.Click += async (_, _) => await StartDpcDiagnosticTracked();
         _publicDashboard.KillListButton.Click += (_, _) => OpenKillList();
@@ -335,7 +335,7 @@ internal sealed partial class MainForm : Form
         dialog.TopMost = TopMost;
         dialog.ShowDialog(this);
         if (dialog.ExitRequested && !_closing)
-            await RequestExitAsync();
+            await HandleExitClickAsync();
     }
 
     private RecoveryModeSnapshot CaptureRecoveryModeSnapshot(bool legacyStartupCleanupPending = false)
@@ -403,7 +403,7 @@ internal sealed partial class MainForm : Form
         _deferredApplyPending = false;
 
         var applied = await ApplyCurrentSettingsAsync("복구 모드 - 저장된 원본 복원 중...",
-            false, true, false, showReceiptOnSuccess: false);
+            false, true, false);
         // Keep the apply message before LoadSettingsToUi can overwrite the label. An error text is
         // put back afterwards and is also used for the result.
         var applyDetail = _detailLabel.Text;

@@ -62,6 +62,12 @@ internal sealed partial class MainForm : Form
             SetTogglesEnabled(false);
             var optimizeEnabled = _mainCheck.Checked;
             var vbsEnabled = _vbsCheck.Checked && BuildProfile.EnableVbsTweaks;
+            var apply = new cn
+            {
+                aoq = new ApplyScope { any = this, deferNonRuntimeIfGameRunning = deferNonRuntimeIfGameRunning, allowNetworkAdapterRestart = allowNetworkAdapterRestart },
+                optimizeEnabled = optimizeEnabled,
+                vbsEnabled = vbsEnabled
+            };
             _verificationSummary = "";
             const StringComparison ordinal = StringComparison.Ordinal;
             // Probes that touch the network stack, the registry and the capability service run off
@@ -135,7 +141,13 @@ internal sealed partial class MainForm : Form
             // or capability change may be outstanding. The build must match, and the last full
             // apply must be under 7 days old. A negative age, from a clock set back, forces a full
             // apply.
+            // A driver, TCP interface, power scheme or NVIDIA drift, or an adapter restart still
+            // owed from before, needs the full apply.
+            var repairNeeded = allowLightStart && await Task.Run(() => apply.EvaluateRepairNeeds() is var repair &&
+                (repair.DriverRepairRequired || repair.TcpInterfaceRepairRequired || repair.PowerSchemeRepairRequired ||
+                 repair.VisualQualityRepairRequired || repair.DeferredNetworkRestartAfterGame));
             var lightStart = allowLightStart &&
+                !repairNeeded &&
                 nonRuntimeSettingsCurrent &&
                 !rebootNeeded &&
                 !_settings.ApplyInProgress &&
@@ -161,24 +173,15 @@ internal sealed partial class MainForm : Form
                 _fullDiagnosticsPending = true;
                 lightStart = true;
             }
-            var error = await Task.Run(() =>
-            {
-                var runtimeFastPath = deferNonRuntimeIfGameRunning;
-                var outcome = Optimizer.Apply(
-                    new OptimizationOptions(
-                        optimizeEnabled,
-                        vbsEnabled,
-                        lightStart,
-                        deferNonRuntime,
-                        pingRegistry,
-                        inputRegistry,
-                        advancedPower,
-                        nonRuntimeSettingsCurrent,
-                        allowGameInterruption: !deferNonRuntimeIfGameRunning,
-                        publicRuntimeFastPath: runtimeFastPath,
-                        allowNetworkAdapterRestart: allowNetworkAdapterRestart));
-                return outcome.Error ?? (deferNonRuntimeIfGameRunning ? RuntimeBooster.ApplyOnSettingsChanged() : null);
-            });
+            // The apply body runs with this call's values, and the flags it raises come back here.
+            apply.lightStart = lightStart;
+            apply.deferNonRuntime = deferNonRuntime;
+            apply.rebootNeeded = rebootNeeded;
+            apply.staticApplyCompleted = staticApplyCompleted;
+            var error = await Task.Run(apply.ApplySystemSettings);
+            interruptedBySessionStart = apply.interruptedBySessionStart;
+            rebootNeeded = apply.rebootNeeded;
+            legacyMemoryDpeRebootNeeded = apply.legacyMemoryDpeRebootNeeded;
             // After close, the result of the apply is still reported, but every UI update is
             // skipped.
             if (_closing)

@@ -488,7 +488,7 @@ namespace PubgLatencyOptimizer
                 ref _boosterForceRefreshPending, 0) != 0;
 
             long now = Environment.TickCount64;
-            if (!forceNow && now < Interlocked.Read(in _nextBoosterDispatchTick))
+            if (!forceNow && now < Interlocked.Read(ref _nextBoosterDispatchTick))
             {
                 return;
             }
@@ -586,7 +586,7 @@ namespace PubgLatencyOptimizer
                                     _verificationSummary = string.Empty;
                                     UpdateToggleStyles();
                                 }
-                                if (Volatile.Read(in _boosterForceRefreshPending) != 0 &&
+                                if (Volatile.Read(ref _boosterForceRefreshPending) != 0 &&
                                     !_closing)
                                 {
                                     RefreshRuntimeBoosterAsync(false,
@@ -630,7 +630,7 @@ namespace PubgLatencyOptimizer
                 else if (result == DialogResult.No)
                 {
                     // No(아니오) = 프로그램 종료. 비동기 종료 경로로 보낸다.
-                    BeginInvoke(new Action(() => RequestExitAsync()));
+                    BeginInvoke(new Action(() => HandleExitClickAsync()));
                 }
                 return;
             }
@@ -693,7 +693,7 @@ namespace PubgLatencyOptimizer
         {
             try
             {
-                await RequestExitAsync();
+                await HandleExitClickAsync();
             }
             catch (Exception exception)
             {

@@ -167,9 +167,8 @@ internal sealed partial class MainForm : Form
             // skips full verification and shows failures.
             await ApplyCurrentSettingsAsync(
                 "저장된 설정 확인 중...",
-                allowFullVerification: !_forceInitialApply,
-                suppressFailureNotice: !_forceInitialApply,
-                forceApply: _forceInitialApply);
+                allowLightStart: !_forceInitialApply,
+                deferNonRuntimeIfGameRunning: !_forceInitialApply);
         };
     }
 

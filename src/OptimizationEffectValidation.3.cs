@@ -83,10 +83,10 @@ internal static partial class OptimizationEffectValidation
             {
                 PhaseNumber = i,
                 StartedUtc = start.AddSeconds((i - 1) * 122),
-                FinishedUtc = start.AddSeconds((i - 1) * 122 + 120),
+                EndedUtc = start.AddSeconds((i - 1) * 122 + 120),
                 ElapsedSeconds = PubgTelemetryWorkflow.MinimumCaptureSeconds,
                 FrameCount = PubgTelemetryWorkflow.MinimumRawFrames,
-                AverageFps = 100 + i,
+                AvgFps = 100 + i,
                 OnePercentLowFps = 100 * 0.99f,
                 PointOnePercentLowFps = 100 * 0.999f
             }).ToArray();
@@ -235,9 +235,9 @@ internal static partial class OptimizationEffectValidation
                 CreateFrames(105, 86, 64, (105, 86, 64, 2999), (105, 86, 64, 5000)));
             // A verdict needs two rounds measured in opposite orders. Two rounds that both
             // measured the optimized state first are not opposite and cannot verify.
-            var orderedVerification = EvaluateConsensusEvidence(preliminarySignal, firstOptimized: true, preliminarySignal, secondOptimized: false);
-            var orderedVerificationWithOldFinder = EvaluateConsensusEvidence(preliminarySignal, firstOptimized: true, preliminarySignal, secondOptimized: true);
-            var sameOrder = EvaluateConsensusEvidence(preliminarySignal, firstOptimized: true, improvement, secondOptimized: false);
+            var orderedVerification = EvaluateConsensusEvidence(preliminarySignal, firstBaselineMeasuredFirst: true, preliminarySignal, secondBaselineMeasuredFirst: false);
+            var orderedVerificationWithOldFinder = EvaluateConsensusEvidence(preliminarySignal, firstBaselineMeasuredFirst: true, preliminarySignal, secondBaselineMeasuredFirst: true);
+            var sameOrder = EvaluateConsensusEvidence(preliminarySignal, firstBaselineMeasuredFirst: true, improvement, secondBaselineMeasuredFirst: false);
 
             // The NVIDIA target is restored so that the state structure checks below start from a
             // passing snapshot.

@@ -1894,7 +1894,7 @@ if ($aborted) {{
         return string.IsNullOrWhiteSpace(backupFingerprint) ||
                currentDriverFingerprint.Split(
                    ';',
-                   StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                   StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim())
                 .Contains(backupFingerprint, StringComparer.OrdinalIgnoreCase);
     }
 

@@ -221,7 +221,7 @@ internal static class PublicRecoveryMode
         var running = RecoveryModeSnapshot.Capture(
             new AppSettings { ApplyInProgress = true },
             gameRunning: true,
-            restoreInProgress: false);
+            legacyStartupCleanupPending: false);
         // Both NVIDIA journals use the same process and program names, so they can pass the
         // compatibility check below.
         const int ingressRuleCount = 2;
@@ -257,7 +257,7 @@ internal static class PublicRecoveryMode
         var nvidiaRecordsSnapshot = RecoveryModeSnapshot.Capture(
             recordSettings,
             gameRunning: false,
-            restoreInProgress: false);
+            legacyStartupCleanupPending: false);
         var nvidiaRecordCount = recordSettings.CountRestoreRecords();
         var nvidiaJournalsCompatible = NvidiaProfileOptimizer.AreCompatibleJournals(
             nvidiaProfile,

@@ -1,0 +1,6 @@
+namespace PubgLatencyOptimizer;
+
+internal static class GameConflictDetector
+{
+    public static IReadOnlyList<string> DetectLightweightAtGameStart() => throw new NotImplementedException();
+}

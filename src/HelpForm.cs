@@ -1,0 +1,5 @@
+namespace PubgLatencyOptimizer;
+
+internal sealed class HelpForm : Form
+{
+}

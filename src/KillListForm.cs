@@ -1,0 +1,8 @@
+namespace PubgLatencyOptimizer;
+
+internal sealed class KillListForm : Form
+{
+    public KillListForm(AppSettings settings)
+    {
+    }
+}

@@ -1,0 +1,31 @@
+using System.Runtime.CompilerServices;
+
+namespace PubgLatencyOptimizer.Tests;
+
+/// <summary>
+/// Every test run gets its own home (settings, reports, HKCU) and machine registry folder, so no
+/// test touches this machine's real state.
+/// </summary>
+internal static class TestEnvironment
+{
+    public static string Root { get; } = Path.Combine(Path.GetTempPath(), "pubg-optimizer-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "home"));
+        Directory.CreateDirectory(Path.Combine(Root, "registry"));
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "home", ".local", "share"));
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+    }
+
+    /// <summary>
+    /// Removes the settings file and reports left by an earlier test.
+    /// </summary>
+    public static void ResetDataFolder()
+    {
+        if (Directory.Exists(AppSettings.DirectoryPath))
+            Directory.Delete(AppSettings.DirectoryPath, true);
+    }
+}
