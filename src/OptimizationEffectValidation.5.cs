@@ -26,7 +26,14 @@ internal static partial class OptimizationEffectValidation
     private static EffectRuntimeConditions CreateRuntimeConditions(IReadOnlyList<BenchmarkPhaseResult> phases) => throw new NotImplementedException();
     private static EffectStateSample CreateValidRawSample(bool optimized, DateTime capturedUtc, string suffix) => throw new NotImplementedException();
     private static double DeltaPercent(double current, double original) => throw new NotImplementedException();
-    internal static string GetBootMarker() => throw new NotImplementedException();
+    /// <summary>
+    /// Identifies the current Windows boot: the boot time (now less the uptime) to the minute.
+    /// </summary>
+    internal static string GetBootMarker()
+    {
+        var bootUtc = DateTime.UtcNow.AddMilliseconds(-Environment.TickCount64);
+        return "BOOTID:" + new DateTime(bootUtc.Ticks - bootUtc.Ticks % TimeSpan.TicksPerMinute, DateTimeKind.Utc).ToString("yyyyMMddHHmm");
+    }
     private static string GetNetworkKey(EffectNetworkMetrics metrics) => throw new NotImplementedException();
     private static bool GetNextRuntimeComparisonState(EffectValidationState state) => throw new NotImplementedException();
     private static string GetSafeArtifactPath(string root, string relativeFile) => throw new NotImplementedException();
