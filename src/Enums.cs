@@ -71,7 +71,9 @@ internal enum NativeServiceKind
 internal enum NvidiaProfileSettingLocation
 {
     CurrentProfile,
-    DefaultProfile
+    DefaultProfile,
+    GlobalProfile,
+    BaseProfile
 }
 
 internal enum NvidiaVrrMode
