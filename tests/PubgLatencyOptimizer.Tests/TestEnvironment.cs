@@ -18,6 +18,10 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "home", ".local", "share"));
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+        // Mono reads HOME once at start-up, so HKCU would stay in the real ~/.mono/registry.
+        typeof(Microsoft.Win32.RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler")?
+            .GetField("user_store", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?
+            .SetValue(null, Path.Combine(Root, "home", ".mono", "registry"));
     }
 
     /// <summary>
