@@ -157,12 +157,15 @@ internal sealed class RuntimeBooster : IDisposable
     private static int CountRenderProcesses()
     {
         var count = 0;
-        foreach (var process in PubgTargets.GetRunningPubgProcesses())
+        foreach (var name in PubgTargets.RenderProcessNames)
         {
-            using (process)
+            foreach (var process in Process.GetProcessesByName(name))
             {
-                if (PubgTargets.RenderProcessNames.Contains(process.ProcessName, StringComparer.OrdinalIgnoreCase))
-                    count++;
+                using (process)
+                {
+                    if (PubgTargets.IsInCurrentSession(process))
+                        count++;
+                }
             }
         }
         return count;
