@@ -643,12 +643,13 @@ pre{border:1px solid var(--line);background:rgba(9,19,33,.72);font-family:"Casca
     /// Encodes first and then turns line breaks into br tags, so the inserted tags are not escaped.
     /// CRLF is replaced before a bare LF, so a CRLF pair yields one break, not two.
     /// </summary>
-    private static string Html(string value) => WebUtility.HtmlEncode(value)
+    private static string Html(string value) => Encode(value)
         .Replace("\r\n", "<br>", StringComparison.Ordinal)
         .Replace("\n", "<br>", StringComparison.Ordinal);
 
     /// <summary>
-    /// Encoding only, with newlines kept, for text placed inside pre.
+    /// Encoding only, with newlines kept, for text placed inside pre. Only the five markup
+    /// characters are escaped, so Korean text stays readable (Mono's HtmlEncode turns it into entities).
     /// </summary>
-    private static string Encode(string value) => WebUtility.HtmlEncode(value);
+    private static string Encode(string value) => value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&#39;");
 }

@@ -50,6 +50,7 @@ internal sealed class EffectNetworkMetrics
 {
     public string Target { get; set; } = "";
     public string Kind { get; set; } = "";
+    public string AdapterId { get; set; } = "";
     public string AdapterName { get; set; } = "";
     public string Gateway { get; set; } = "";
     public int InterfaceIndex { get; set; }
@@ -72,8 +73,8 @@ internal sealed class EffectValidationRound
 
 internal sealed class EffectValidationState
 {
-    public int SchemaVersion { get; set; }
-    public string ProtocolVersion { get; set; } = "";
+    public int SchemaVersion { get; set; } = OptimizationEffectValidation.StateSchemaVersion;
+    public string ProtocolVersion { get; set; } = OptimizationEffectValidation.StateProtocolVersion;
     public string SessionId { get; set; } = "";
     public string Stage { get; set; } = "";
     public bool OriginalStateCaptured { get; set; }

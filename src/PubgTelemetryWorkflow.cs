@@ -2,6 +2,8 @@ namespace PubgLatencyOptimizer;
 
 internal static class PubgTelemetryWorkflow
 {
-    public const int MinimumCaptureSeconds = 60;
+    // Each state is measured as 45 s phases (the reports say "45초 × 2구간"), and a phase
+    // needs enough frames for a 0.1% Low.
+    public const int MinimumCaptureSeconds = 45;
     public const int MinimumRawFrames = 3000;
 }
