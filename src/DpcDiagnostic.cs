@@ -86,7 +86,7 @@ internal static class DpcDiagnostic
             session.Source.Kernel.ImageLoad += data =>
             {
                 // Images with no file name are skipped so every range carries a usable name.
-                var image = Path.GetFileName(data.FileName);
+                var image = Path.GetFileName(data.FileName.Replace('\\', '/'));
                 if (image.Length == 0) return;
                 var baseAddress = data.ImageBase;
                 // Range is [ImageBase, ImageBase + ImageSize); Resolve treats end as exclusive.
@@ -94,7 +94,7 @@ internal static class DpcDiagnostic
             };
             session.Source.Kernel.ImageDCStart += data =>
             {
-                var image = Path.GetFileName(data.FileName);
+                var image = Path.GetFileName(data.FileName.Replace('\\', '/'));
                 if (image.Length == 0) return;
                 var baseAddress = data.ImageBase;
                 lock (sync) modules.Add((baseAddress, (ulong)(baseAddress + (ulong)data.ImageSize), image));
@@ -102,7 +102,7 @@ internal static class DpcDiagnostic
             // 측정 도중에는 이미 로드된 모듈의 DCStart를 이벤트로 제공하지 않으므로 종료 시 세션 모듈도 조회한다.
             session.Source.Kernel.ImageDCStop += data =>
             {
-                var image = Path.GetFileName(data.FileName);
+                var image = Path.GetFileName(data.FileName.Replace('\\', '/'));
                 if (image.Length == 0) return;
                 var baseAddress = data.ImageBase;
                 lock (sync) modules.Add((baseAddress, (ulong)(baseAddress + (ulong)data.ImageSize), image));

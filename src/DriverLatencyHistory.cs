@@ -11,7 +11,7 @@ internal static class DriverLatencyHistory
     /// Empty files and files over 2 MiB are skipped, which bounds read time and memory.
     /// </summary>
     private const long MaxReportBytes = 2 * 1024 * 1024;
-    private static readonly Regex DriverLine = new(@"(?m)^\s*\d+\.\s+([^\r\n]+)\r?\n\s*최대\s+([\d.]+)ms\s+\|.*?0\.5ms 이상\s+(\d+)회\s+·\s+1\.0ms 이상\s+(\d+)회",
+    private static readonly Regex DriverLine = new(@"(?m)^\s*\d+\.\s+([^\r\n]+)\r?\n\s*최대\s+([\d.]+)ms\s+\|.*?0\.5ms 이상\s+([\d,]+)회\s+·\s+1\.0ms 이상\s+([\d,]+)회",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     public static string BuildHtml(string directory, string? currentReport = null)
@@ -65,8 +65,8 @@ internal static class DriverLatencyHistory
             var driver = match.Groups[1].Value.Trim();
             if (string.IsNullOrWhiteSpace(driver) ||
                 !double.TryParse(match.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var max) ||
-                !long.TryParse(match.Groups[3].Value, out var half) ||
-                !long.TryParse(match.Groups[4].Value, out var one)) continue;
+                !long.TryParse(match.Groups[3].Value, NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var half) ||
+                !long.TryParse(match.Groups[4].Value, NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var one)) continue;
             // A driver counts only if at least one threshold is reached: peak of 2.5 ms or more,
             // four or more hits over 1.0 ms, or twelve or more over 0.5 ms.
             if (max < 2.5 && one < 4 && half < 12) continue;

@@ -219,7 +219,7 @@ internal sealed partial class MainForm : Form
             {
                 result = await DpcDiagnostic.RunAsync(
                     TimeSpan.FromSeconds(60),
-                    text => _statusLabel.Text = text,
+                    text => BeginInvoke(new Action(() => _statusLabel.Text = text)),
                     _lifetimeCancellation.Token);
             }
 
