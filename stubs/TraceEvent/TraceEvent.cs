@@ -34,7 +34,7 @@ namespace Microsoft.Diagnostics.Tracing.Session
 
     public sealed class TraceEventSession : IDisposable
     {
-        public const string EventFileVariable = "PUBG_STANDIN_ETW_EVENTS";
+        private const string EventFileVariable = "PUBG_STANDIN_ETW_EVENTS";
 
         public TraceEventSession(string sessionName, TraceEventSessionOptions options = TraceEventSessionOptions.Create)
         {
