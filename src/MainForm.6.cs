@@ -211,7 +211,6 @@ internal sealed partial class MainForm : Form
         if (_closing)
             return;
         Hide();
-        ShowInTaskbar = false;
         _trayIcon.Visible = true;
         if (!_trayTipShown)
         {
