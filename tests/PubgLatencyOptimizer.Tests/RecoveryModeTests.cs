@@ -148,6 +148,34 @@ public sealed class RecoveryModeTests
     }
 
     [Fact]
+    public void HelpLinkAndF1ShowOneHelpWindowThatReopensAfterClosing()
+    {
+        TestEnvironment.ResetDataFolder();
+        using var form = new MainForm();
+        form.Show();
+        Application.DoEvents();
+        var helpLink = form.Controls.OfType<ModernDashboardView>().Single().HelpLink;
+        var pressF1 = () => typeof(MainForm).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(form, [new KeyEventArgs(Keys.F1)]);
+
+        typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(helpLink, [new LinkLabelLinkClickedEventArgs(helpLink.Links[0])]);
+        pressF1();
+        Application.DoEvents();
+        var help = Assert.Single(Application.OpenForms.OfType<HelpForm>());
+        Assert.True(help.Visible);
+
+        help.Close();
+        Application.DoEvents();
+        pressF1();
+        Application.DoEvents();
+        var reopened = Assert.Single(Application.OpenForms.OfType<HelpForm>());
+        Assert.NotSame(help, reopened);
+        Assert.True(reopened.Visible);
+        reopened.Close();
+    }
+
+    [Fact]
     public void RecoveryUiSelfTestPasses()
     {
         var failures = new List<string>();
