@@ -25,6 +25,24 @@ internal static class TestEnvironment
     }
 
     /// <summary>
+    /// Puts the PowerShell stand-in (stubs/powershell) and pwsh first on PATH and points the
+    /// stand-in at the given state file.
+    /// </summary>
+    public static void UsePowerShellStandIn(string statePath)
+    {
+        var root = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "powershell", "powershell.exe")))
+            root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("stubs/powershell not found");
+        var stubs = Path.Combine(root, "stubs", "powershell");
+        // HOME is moved for the tests, so the dotnet tools folder comes from the account entry.
+        var home = File.ReadLines("/etc/passwd").Select(line => line.Split(':')).First(fields => fields[0] == Environment.UserName)[5];
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.StartsWith(stubs + Path.PathSeparator, StringComparison.Ordinal))
+            Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator.ToString(), stubs, Path.Combine(home, ".dotnet", "tools"), path));
+        Environment.SetEnvironmentVariable("PUBG_STANDIN_STATE", statePath);
+    }
+
+    /// <summary>
     /// Removes the settings file and reports left by an earlier test.
     /// </summary>
     public static void ResetDataFolder()
