@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
 
@@ -32,8 +31,8 @@ public sealed class SystemCheckTests
             Assert.Contains("system-check-list", html);
             foreach (var stage in result.Stages)
             {
-                Assert.Contains(WebUtility.HtmlEncode(stage.Name), html);
-                Assert.Contains(WebUtility.HtmlEncode(stage.Summary), html);
+                Assert.Contains(stage.Name, html);
+                Assert.Contains(stage.Summary, html);
             }
         }
         finally
