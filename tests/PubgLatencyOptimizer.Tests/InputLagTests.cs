@@ -116,14 +116,7 @@ public sealed class InputLagTests
     private static AppSettings Start(int? powerAcValue)
     {
         TestEnvironment.ResetDataFolder();
-        var root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", "powershell", "powershell.exe")))
-            root = Path.GetDirectoryName(root)!;
-        var user = File.ReadLines("/etc/passwd").Select(line => line.Split(':')).First(fields => fields[0] == Environment.UserName);
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.StartsWith(Path.Combine(root, "stubs", "powershell"), StringComparison.Ordinal))
-            Environment.SetEnvironmentVariable("PATH", string.Join(":", Path.Combine(root, "stubs", "powershell"), Path.Combine(user[5], ".dotnet", "tools"), path));
-        Environment.SetEnvironmentVariable("PUBG_STANDIN_STATE", StatePath);
+        TestEnvironment.UsePowerShellStandIn(StatePath);
 
         var state = ReadState();
         state.Remove("Power");

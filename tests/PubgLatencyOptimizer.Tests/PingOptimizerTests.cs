@@ -21,14 +21,7 @@ public sealed class PingOptimizerTests
     public PingOptimizerTests()
     {
         TestEnvironment.ResetDataFolder();
-        var stubs = Path.GetFullPath(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(stubs, "stubs", "powershell", "powershell.exe")))
-            stubs = Path.GetDirectoryName(stubs) ?? throw new InvalidOperationException("stubs/powershell not found");
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        stubs = Path.Combine(stubs, "stubs", "powershell");
-        if (!path.StartsWith(stubs + Path.PathSeparator, StringComparison.Ordinal))
-            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
-        Environment.SetEnvironmentVariable("PUBG_STANDIN_STATE", _statePath);
+        TestEnvironment.UsePowerShellStandIn(_statePath);
         _adapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(nic =>
             nic.OperationalStatus == OperationalStatus.Up &&
             nic.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
