@@ -297,7 +297,7 @@ internal sealed partial class MainForm : Form
         };
         LocationChanged += (_, _) =>
         {
-            if (!_loading && Visible && WindowState == FormWindowState.Normal)
+            if (!_loading && !_closing && Visible && WindowState == FormWindowState.Normal)
                 CaptureWindowLocation();
         };
     }
