@@ -89,7 +89,7 @@ internal sealed class AdvancedOptimizer
     /// A throwing abort callback counts as an abort, so a faulty callback stops the work instead of
     /// propagating.
     /// </summary>
-    private static bool AbortRequested(Func<bool>? shouldAbort)
+    internal static bool AbortRequested(Func<bool>? shouldAbort)
     {
         if (shouldAbort == null)
         {

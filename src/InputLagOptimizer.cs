@@ -126,7 +126,7 @@ internal sealed class InputLagOptimizer
 
     public void Apply(bool enabled, Func<bool>? shouldAbort)
     {
-        if (AbortRequested(shouldAbort))
+        if (AdvancedOptimizer.AbortRequested(shouldAbort))
         {
             return;
         }
@@ -139,7 +139,7 @@ internal sealed class InputLagOptimizer
         SystemTweakHelpers.RestoreRegistryValues(_settings, LegacyBoosterCategory);
         foreach (var value in InputValues)
         {
-            if (AbortRequested(shouldAbort))
+            if (AdvancedOptimizer.AbortRequested(shouldAbort))
             {
                 return;
             }
@@ -149,13 +149,13 @@ internal sealed class InputLagOptimizer
 
         foreach (var retired in _settings.PowerBackups.Where(backup => !IsMaximumProcessorState(backup)).ToArray())
         {
-            if (AbortRequested(shouldAbort))
+            if (AdvancedOptimizer.AbortRequested(shouldAbort))
             {
                 return;
             }
             RestorePowerSetting(retired, onlyWhileApplied: false);
         }
-        if (AbortRequested(shouldAbort))
+        if (AdvancedOptimizer.AbortRequested(shouldAbort))
         {
             return;
         }
@@ -197,7 +197,7 @@ internal sealed class InputLagOptimizer
     /// </summary>
     public LegacyMemoryDpeMigrationResult RunLegacyMemoryDpeMigration(Func<bool>? shouldAbort)
     {
-        if (AbortRequested(shouldAbort) || !HasLegacyMemoryDpeMigrationPending(_settings))
+        if (AdvancedOptimizer.AbortRequested(shouldAbort) || !HasLegacyMemoryDpeMigrationPending(_settings))
         {
             return new LegacyMemoryDpeMigrationResult();
         }
@@ -221,13 +221,13 @@ internal sealed class InputLagOptimizer
         SystemTweakHelpers.RestoreRegistryValues(_settings, LegacyBoosterCategory);
         foreach (var backup in _settings.PowerBackups.ToArray())
         {
-            if (AbortRequested(shouldAbort))
+            if (AdvancedOptimizer.AbortRequested(shouldAbort))
             {
                 return;
             }
             RestorePowerSetting(backup, onlyWhileApplied: IsMaximumProcessorState(backup));
         }
-        if (AbortRequested(shouldAbort))
+        if (AdvancedOptimizer.AbortRequested(shouldAbort))
         {
             return;
         }
@@ -321,25 +321,5 @@ internal sealed class InputLagOptimizer
     {
         using var key = SystemTweakHelpers.OpenHive("LocalMachine", MemoryManagementKey, false);
         return key?.GetValue(DisablePagingExecutive);
-    }
-
-    /// <summary>
-    /// A throwing abort callback counts as an abort.
-    /// </summary>
-    private static bool AbortRequested(Func<bool>? shouldAbort)
-    {
-        if (shouldAbort == null)
-        {
-            return false;
-        }
-
-        try
-        {
-            return shouldAbort();
-        }
-        catch
-        {
-            return true;
-        }
     }
 }

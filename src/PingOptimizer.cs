@@ -253,7 +253,7 @@ internal sealed class PingOptimizer
     /// </summary>
     public void Apply(bool enabled, Func<bool>? shouldAbort, bool allowGameInterruption, bool allowNetworkAdapterRestart)
     {
-        if (AbortRequested(shouldAbort))
+        if (AdvancedOptimizer.AbortRequested(shouldAbort))
         {
             return;
         }
@@ -270,7 +270,7 @@ internal sealed class PingOptimizer
 
         var state = ReadTargetAdapter(!allowGameInterruption)
             ?? throw new InvalidOperationException("랜카드 설정을 읽지 못했습니다.");
-        if (state.Aborted || AbortRequested(shouldAbort))
+        if (state.Aborted || AdvancedOptimizer.AbortRequested(shouldAbort))
         {
             return;
         }
@@ -341,7 +341,7 @@ internal sealed class PingOptimizer
             {
                 throw new InvalidOperationException("랜카드 원래 값을 저장하지 못해 변경하지 않았습니다.");
             }
-            if (AbortRequested(shouldAbort) ||
+            if (AdvancedOptimizer.AbortRequested(shouldAbort) ||
                 !RunCommands(commands, restartNow ? [state.Adapter] : [], !allowGameInterruption, "랜카드 설정을 적용하지 못했습니다."))
             {
                 return;
@@ -358,7 +358,7 @@ internal sealed class PingOptimizer
         {
             var inventory = Read<InventoryOutput>(ScriptWithGuard(InventoryScript, !allowGameInterruption))
                 ?? throw new InvalidOperationException("랜카드 원래 값을 확인하지 못했습니다.");
-            if (inventory.Aborted || AbortRequested(shouldAbort))
+            if (inventory.Aborted || AdvancedOptimizer.AbortRequested(shouldAbort))
             {
                 return;
             }
@@ -403,7 +403,7 @@ internal sealed class PingOptimizer
             var adapterChanged = restarted.Count > 0;
             var restartNow = allowNetworkAdapterRestart && adapterChanged;
             if (commands.Count > 0 &&
-                (AbortRequested(shouldAbort) ||
+                (AdvancedOptimizer.AbortRequested(shouldAbort) ||
                  !RunCommands(commands, restartNow ? restarted.Distinct(StringComparer.OrdinalIgnoreCase) : [], !allowGameInterruption, "랜카드 원래 값을 복원하지 못했습니다.")))
             {
                 return;
@@ -415,7 +415,7 @@ internal sealed class PingOptimizer
             MarkAdapterRestart(adapterChanged, restartNow);
         }
 
-        if (AbortRequested(shouldAbort))
+        if (AdvancedOptimizer.AbortRequested(shouldAbort))
         {
             return;
         }
@@ -541,26 +541,6 @@ internal sealed class PingOptimizer
         string.Equals(left?.Trim(), right?.Trim(), StringComparison.OrdinalIgnoreCase);
 
     private static string Quote(string value) => "'" + value.Replace("'", "''") + "'";
-
-    /// <summary>
-    /// A throwing abort callback counts as an abort.
-    /// </summary>
-    private static bool AbortRequested(Func<bool>? shouldAbort)
-    {
-        if (shouldAbort == null)
-        {
-            return false;
-        }
-
-        try
-        {
-            return shouldAbort();
-        }
-        catch
-        {
-            return true;
-        }
-    }
 
     private sealed class TargetAdapterOutput
     {
