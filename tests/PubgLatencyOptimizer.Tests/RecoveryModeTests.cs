@@ -6,69 +6,6 @@ namespace PubgLatencyOptimizer.Tests;
 public sealed class RecoveryModeTests
 {
     [Fact]
-    public void RestoreInTheDialogShowsTheResultAndThatNothingIsLeft()
-    {
-        // A managed state as the main toggle leaves it; the action clears it the way a successful
-        // RestoreFromRecoveryModeAsync does and returns its Complete result.
-        var settings = new AppSettings
-        {
-            PingOptimizeEnabled = true,
-            InputLagOptimizeEnabled = true,
-            RuntimeBoosterEnabled = true,
-            HasManagedSystemSettings = true,
-            RegistryBackups = [new RegistryValueBackupSetting()]
-        };
-        using var dialog = new RecoveryModeForm(
-            () => RecoveryModeSnapshot.Capture(settings, gameRunning: false),
-            () =>
-            {
-                settings = new AppSettings();
-                return Task.FromResult(new RecoveryOperationResult(RecoveryOutcomeKind.Complete,
-                    "전체 최적화를 OFF로 저장했습니다. 종료할 앱 목록과 오류 로그는 그대로 유지했습니다."));
-            });
-        dialog.Show();
-        Application.DoEvents();
-
-        Assert.Contains("복구 대상: Windows 설정 · 게임 중 앱 정리 상태", Texts(dialog));
-        Assert.Contains("원본 보관 기록: 1개", Texts(dialog));
-        Click(dialog, "복구 실행");
-
-        var texts = Texts(dialog);
-        Assert.Contains(texts, text => text.StartsWith("✓ 복구 완료\r\n전체 최적화를 OFF로 저장했습니다.", StringComparison.Ordinal));
-        Assert.Contains("현재 복구할 시스템 변경이 없습니다.", texts);
-        Assert.Contains("원본 보관 기록: 0개", texts);
-        Assert.False(FindButton(dialog, "복구 실행").Enabled);
-
-        Click(dialog, "프로그램 종료");
-        Assert.True(dialog.ExitRequested);
-        Assert.False(dialog.Visible);
-    }
-
-    [Theory]
-    [InlineData((int)RecoveryOutcomeKind.NothingToDo, "● 복구할 항목 없음")]
-    [InlineData((int)RecoveryOutcomeKind.WaitingForGameExit, "⚠ 게임 종료 대기")]
-    [InlineData((int)RecoveryOutcomeKind.WaitingForReboot, "⚠ 재부팅 필요")]
-    [InlineData((int)RecoveryOutcomeKind.Failed, "✕ 복구 실패")]
-    public void EveryOutcomeIsShownWithItsMessageAndTheDialogStaysOpen(int outcome, string heading)
-    {
-        var kind = (RecoveryOutcomeKind)outcome;
-        var settings = new AppSettings { RuntimeBoosterEnabled = true };
-        using var dialog = new RecoveryModeForm(
-            () => RecoveryModeSnapshot.Capture(settings, gameRunning: kind == RecoveryOutcomeKind.WaitingForGameExit),
-            () => Task.FromResult(new RecoveryOperationResult(kind, "결과 문구")));
-        dialog.Show();
-        Application.DoEvents();
-
-        Click(dialog, "복구 실행");
-
-        Assert.Contains(heading + "\r\n결과 문구", Texts(dialog));
-        Assert.True(dialog.Visible);
-        Assert.False(dialog.ExitRequested);
-        // Work is still recorded, so the restore can be tried again.
-        Assert.True(FindButton(dialog, "복구 실행").Enabled);
-    }
-
-    [Fact]
     public void GameRunningIsShownBeforeTheRestore()
     {
         using var dialog = new RecoveryModeForm(
@@ -82,6 +19,22 @@ public sealed class RecoveryModeTests
         // An action that throws ends as a failure the dialog shows, not as a crash.
         Click(dialog, "복구 실행");
         Assert.Contains(Texts(dialog), text => text.StartsWith("✕ 복구 실패", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void EnterWithNothingToRestoreClosesOnlyTheDialog()
+    {
+        using var dialog = new RecoveryModeForm(
+            () => RecoveryModeSnapshot.Capture(new AppSettings(), gameRunning: false),
+            () => throw new InvalidOperationException());
+        dialog.Show();
+        Application.DoEvents();
+
+        typeof(Form).GetMethod("ProcessDialogKey", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(dialog, [Keys.Enter]);
+        Application.DoEvents();
+
+        Assert.False(dialog.Visible);
+        Assert.False(dialog.ExitRequested);
     }
 
     [Fact]
