@@ -62,6 +62,10 @@ internal sealed partial class MainForm : Form
         // toggle OFF and the system untouched.
         if (BuildProfile.IsPublicDistribution && _mainCheck.Checked && !_settings.PublicSafetyNoticeAccepted)
         {
+            // The toggle turns ON only after "예", so the status card keeps its state while asked.
+            _loading = true;
+            _mainCheck.Checked = false;
+            _loading = false;
             var answer = MessageBox.Show(
                 this,
                 "전체 최적화를 켜면 다음 항목을 변경합니다.\r\n\r\n" +
@@ -78,9 +82,6 @@ internal sealed partial class MainForm : Form
                 MessageBoxDefaultButton.Button2);
             if (answer != DialogResult.Yes)
             {
-                _loading = true;
-                _mainCheck.Checked = false;
-                _loading = false;
                 UpdateToggleStyles();
                 return;
             }
@@ -88,13 +89,13 @@ internal sealed partial class MainForm : Form
             if (!_settings.Save())
             {
                 _settings.PublicSafetyNoticeAccepted = false;
-                _loading = true;
-                _mainCheck.Checked = false;
-                _loading = false;
                 UpdateToggleStyles();
                 _detailLabel.Text = "적용 오류: 설정을 저장하지 못해 적용하지 않았습니다.";
                 return;
             }
+            _loading = true;
+            _mainCheck.Checked = true;
+            _loading = false;
         }
         await ApplyCurrentSettingsAsync(_mainCheck.Checked ? "최적화 적용 중..." : "원래 설정으로 복원 중...",
             deferNonRuntimeIfGameRunning: true);
