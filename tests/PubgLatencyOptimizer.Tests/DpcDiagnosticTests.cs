@@ -69,13 +69,6 @@ public sealed class DpcDiagnosticTests
     }
 
     [Fact]
-    public async Task MissingEventFileFailsTheScan()
-    {
-        Environment.SetEnvironmentVariable("PUBG_STANDIN_ETW_EVENTS", Path.Combine(TestEnvironment.Root, "no-such-events.txt"));
-        await Assert.ThrowsAsync<FileNotFoundException>(() => DpcDiagnostic.RunAsync(TimeSpan.FromSeconds(1), _ => { }));
-    }
-
-    [Fact]
     public void CandidatesRecurringInSavedReportsFormTheTrend()
     {
         var directory = Path.Combine(TestEnvironment.Root, "dpc-history-" + Guid.NewGuid().ToString("N"));

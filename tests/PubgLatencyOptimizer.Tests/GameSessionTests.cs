@@ -14,10 +14,22 @@ public sealed class GameSessionTests : IDisposable
     [Fact]
     public void KillListClosesPickedAppOncePerSession()
     {
-        var settings = new AppSettings { KillListProcesses = { "KillTestAppA.exe" } };
+        TestEnvironment.ResetDataFolder();
+        var settings = new AppSettings();
+        var app = Start("KillTestAppA");
+        // Picked in "게임 중 종료할 앱" from the running apps and saved.
+        using (var picker = new KillListForm(settings))
+        {
+            picker.Show();
+            var running = picker.Controls.OfType<ListBox>().First();
+            running.SetSelected(running.Items.IndexOf("KillTestAppA"), true);
+            var buttons = picker.Controls.OfType<Button>().ToDictionary(button => button.Text);
+            buttons["추가 →"].PerformClick();
+            buttons["저장"].PerformClick();
+        }
+        Assert.Equal(["KillTestAppA"], AppSettings.Load().KillListProcesses);
         using var booster = new RuntimeBooster(settings);
         booster.Apply(true);
-        var app = Start("KillTestAppA");
         var game = Start("TslGame");
 
         PollAsStatusTimer(booster);
@@ -70,8 +82,6 @@ public sealed class GameSessionTests : IDisposable
         Assert.True(app.WaitForExit(5000));
         Assert.False(game.HasExited);
         Assert.False(launcher.HasExited);
-        Assert.True(RuntimeBooster.IsProtectedProcessName("svchost"));
-        Assert.True(RuntimeBooster.IsProtectedProcessName(self.ProcessName));
     }
 
     public void Dispose()

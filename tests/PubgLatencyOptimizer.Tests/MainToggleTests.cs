@@ -60,6 +60,84 @@ public sealed class MainToggleTests
         Assert.Equal(0, AppSettings.Load().CountRestoreRecords());
     }
 
+    [Fact]
+    public void FirstOnAsksWithTheCardUnchangedAndOnlyYesApplies()
+    {
+        Start();
+        TestEnvironment.ResetDataFolder();
+        RunForm(toggle =>
+        {
+            var status = toggle.FindForm()!.Controls.OfType<ModernDashboardView>().Single().StatusLabel;
+            foreach (var answer in new[] { DialogResult.No, DialogResult.Yes })
+            {
+                // Answered after a status poll (every 2 s) has run behind the notice.
+                string? behindNotice = null;
+                using var answering = new System.Windows.Forms.Timer { Interval = 3000 };
+                answering.Tick += (_, _) =>
+                {
+                    var notice = Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Text == "공용판 적용 안내");
+                    if (notice is null)
+                        return;
+                    answering.Stop();
+                    behindNotice = status.Text;
+                    notice.DialogResult = answer;
+                };
+                answering.Start();
+                Switch(toggle, true);
+                Assert.Equal("○ 아직 최적화를 적용하지 않았습니다", behindNotice);
+                Assert.Equal(answer == DialogResult.Yes, toggle.Checked);
+                Assert.Equal(answer == DialogResult.Yes ? 0 : null, UserValue(GameDvrKey, "GameDVR_Enabled"));
+            }
+            Assert.True(AppSettings.Load().PublicSafetyNoticeAccepted);
+            Switch(toggle, false);
+        });
+    }
+
+    [Fact]
+    public void RecoveryModeRestoresEveryOriginalDeletesTheReceiptAndTurnsTheToggleOff()
+    {
+        Start();
+        SetUserValue(GameDvrKey, "GameDVR_Enabled", 1);
+        RunForm(toggle =>
+        {
+            Switch(toggle, true);
+            Assert.True(File.Exists(Path.Combine(AppSettings.ReportDirectoryPath, "optimization_receipt.html")));
+
+            // The dialog is modal: a timer presses "복구 실행", then "닫기" once the result is shown.
+            var restoreClicked = false;
+            using var driver = new System.Windows.Forms.Timer { Interval = 100 };
+            driver.Tick += (_, _) =>
+            {
+                var dialog = Application.OpenForms.OfType<RecoveryModeForm>().SingleOrDefault();
+                var buttons = dialog is null ? [] : Descendants(dialog).OfType<Button>().ToDictionary(button => button.Text);
+                if (dialog is null || !buttons["닫기"].Enabled)
+                    return;
+                if (restoreClicked)
+                {
+                    driver.Stop();
+                    buttons["닫기"].PerformClick();
+                    return;
+                }
+                restoreClicked = true;
+                buttons["복구 실행"].PerformClick();
+            };
+            driver.Start();
+            var link = Descendants(toggle.FindForm()!).OfType<LinkLabel>().Single(label => label.Text == "복구 모드");
+            typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
+            WaitUntilIdle(toggle);
+
+            Assert.True(restoreClicked);
+            Assert.False(toggle.Checked);
+            Assert.Equal(1, UserValue(GameDvrKey, "GameDVR_Enabled"));
+            Assert.Equal(0, AppSettings.Load().CountRestoreRecords());
+            Assert.False(File.Exists(Path.Combine(AppSettings.ReportDirectoryPath, "optimization_receipt.html")));
+        });
+    }
+
+    private static IEnumerable<Control> Descendants(Control root)
+        => root.Controls.Cast<Control>().SelectMany(control => Descendants(control).Prepend(control));
+
     private static void Start()
     {
         TestEnvironment.ResetDataFolder();

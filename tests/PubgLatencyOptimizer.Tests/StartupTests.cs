@@ -16,4 +16,24 @@ public sealed class StartupTests
         Assert.False(dashboard.MainToggle.Checked);
         Assert.False(File.Exists(AppSettings.FilePath));
     }
+
+    [Fact]
+    public void AlwaysOnTopIsSavedWhenTickedAndTheNextStartBeginsOnTop()
+    {
+        TestEnvironment.ResetDataFolder();
+        using (var form = new MainForm())
+        {
+            form.Show();
+            Application.DoEvents();
+            form.Controls.OfType<ModernDashboardView>().Single().AlwaysOnTopCheck.Checked = true;
+            Assert.True(form.TopMost);
+            Assert.True(AppSettings.Load().AlwaysOnTop);
+        }
+
+        using var next = new MainForm();
+        next.Show();
+        Application.DoEvents();
+        Assert.True(next.Controls.OfType<ModernDashboardView>().Single().AlwaysOnTopCheck.Checked);
+        Assert.True(next.TopMost);
+    }
 }

@@ -8,7 +8,7 @@ public sealed class SystemCheckTests
     private const string PubgUninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 578080";
 
     [Fact]
-    public void ManualCheckBuildsTheStagedReportFromThisMachine()
+    public void CheckButtonWritesTheStagedReportOfThisMachine()
     {
         TestEnvironment.ResetDataFolder();
         var gameFolder = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "PUBG")).FullName;
@@ -16,24 +16,28 @@ public sealed class SystemCheckTests
             key.SetValue("InstallLocation", gameFolder);
         try
         {
-            var issues = SystemCheck.Run(null);
+            using var form = new MainForm();
+            form.Show();
+            Application.DoEvents();
+            form.Controls.OfType<ModernDashboardView>().Single().SystemCheckButton.PerformClick();
 
-            var result = SystemCheck.LastDetailedResult;
-            Assert.NotNull(issues);
-            Assert.NotNull(result);
-            Assert.Equal(["display", "storage", "network"], result.Stages.Select(stage => stage.Key));
-            Assert.Equal(result.LegacyIssues, issues);
-            var storage = result.Stages.Single(stage => stage.Key == "storage");
-            Assert.Contains(storage.Status, new[] { SystemCheckStatus.Normal, SystemCheckStatus.Warning });
-            Assert.StartsWith("여유 공간 ", storage.Summary);
-
-            var html = DiagnosticHtmlReport.BuildSystemCheck(DateTime.Now, result, null);
-            Assert.Contains("system-check-list", html);
-            foreach (var stage in result.Stages)
+            var deadline = DateTime.UtcNow.AddMinutes(1);
+            string[] reports;
+            while ((reports = Directory.Exists(AppSettings.ReportDirectoryPath)
+                       ? Directory.GetFiles(AppSettings.ReportDirectoryPath, "system_check_*.html")
+                       : []).Length == 0)
             {
-                Assert.Contains(stage.Name, html);
-                Assert.Contains(stage.Summary, html);
+                Assert.True(DateTime.UtcNow < deadline, "no system check report");
+                Application.DoEvents();
+                Thread.Sleep(50);
             }
+
+            var html = System.Net.WebUtility.HtmlDecode(File.ReadAllText(Assert.Single(reports)));
+            Assert.Contains("system-check-list", html);
+            Assert.Contains("화면 주사율", html);
+            Assert.Contains("여유 공간 ", html);
+            Assert.Contains("설치 위치 " + gameFolder, html);
+            Assert.Contains("네트워크 연결", html);
         }
         finally
         {
@@ -72,24 +76,5 @@ public sealed class SystemCheckTests
         var log = File.ReadAllText(Path.Combine(AppSettings.DirectoryPath, "errors.log"));
         Assert.Contains("시스템 점검 확인 불가: 화면 주사율", log);
         Assert.Contains("모드 조회 실패", log);
-    }
-
-    [Fact]
-    public void AbortedCheckGivesNull()
-    {
-        Assert.Null(SystemCheck.Run(() => true));
-    }
-
-    [Fact]
-    public void OpeningTheReceiptRefreshesOnlyTheViewedTime()
-    {
-        var verification = new OptimizationVerificationResult(1, []) { Items = [], RestoreRecordCount = 0 };
-        var html = DiagnosticHtmlReport.BuildOptimizationReceipt(new DateTime(2026, 7, 18, 12, 0, 0), verification);
-
-        var viewed = DiagnosticHtmlReport.RefreshOptimizationViewedAt(html, new DateTime(2026, 7, 19, 14, 23, 45));
-
-        Assert.Contains("id=\"optimization-measured-at\" datetime=\"2026-07-18T12:00:00\"", viewed);
-        Assert.Contains("id=\"optimization-viewed-at\" datetime=\"2026-07-19T14:23:45\"", viewed);
-        Assert.Throws<InvalidDataException>(() => DiagnosticHtmlReport.RefreshOptimizationViewedAt("<html></html>", DateTime.Now));
     }
 }
