@@ -125,7 +125,7 @@ internal sealed partial class MainForm : Form
             Text = publicVersion
                 ? "만든이 nortalio | lanrodor.co.kr"
                 : "nortalio | lanrodor.co.kr",
-            LinkArea = new LinkArea(publicVersion ? 10 : 6, "lanrodor.co.kr".Length)
+            LinkArea = new LinkArea(publicVersion ? 15 : 11, "lanrodor.co.kr".Length)
         };
         credit.LinkClicked += (_, _) => OpenLanrodorWebsite();
 

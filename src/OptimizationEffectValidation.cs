@@ -366,9 +366,8 @@ internal static partial class OptimizationEffectValidation
         }
         else
         {
-            // Mixed case: a zero average delta with a nonzero 1% Low falls here and is phrased as
-            // an average rise.
-            verdict = averageDelta >= 0
+            // Mixed case: with a zero average delta the sign of the 1% Low delta picks the phrasing.
+            verdict = averageDelta > 0 || onePercentDelta < 0
                 ? $"결과가 엇갈렸습니다 — ON 평균 FPS {FormatNumber(averageDelta)}% 상승, 1% Low {FormatNumber(Math.Abs(onePercentDelta))}% 하락."
                 : $"결과가 엇갈렸습니다 — ON 평균 FPS {FormatNumber(Math.Abs(averageDelta))}% 하락, 1% Low {FormatNumber(onePercentDelta)}% 상승.";
             verdictClass = "mixed";
