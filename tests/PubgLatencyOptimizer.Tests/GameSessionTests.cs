@@ -18,15 +18,16 @@ public sealed class GameSessionTests : IDisposable
         var settings = new AppSettings();
         var app = Start("KillTestAppA");
         // Picked in "게임 중 종료할 앱" from the running apps and saved.
-        using (var picker = new KillListForm(settings))
+        TestEnvironment.OnUiThread(() =>
         {
+            using var picker = new KillListForm(settings);
             picker.Show();
             var running = picker.Controls.OfType<ListBox>().First();
             running.SetSelected(running.Items.IndexOf("KillTestAppA"), true);
             var buttons = picker.Controls.OfType<Button>().ToDictionary(button => button.Text);
             buttons["추가 →"].PerformClick();
             buttons["저장"].PerformClick();
-        }
+        });
         Assert.Equal(["KillTestAppA"], AppSettings.Load().KillListProcesses);
         using var booster = new RuntimeBooster(settings);
         booster.Apply(true);

@@ -176,12 +176,12 @@ public sealed class MainToggleTests
     /// Shows the program's window, runs the script on it, then disposes it as the program's exit
     /// cleanup does.
     /// </summary>
-    private static void RunForm(Action<CheckBox> script)
+    private static void RunForm(Action<CheckBox> script) => TestEnvironment.OnUiThread(() =>
     {
         using var form = new MainForm();
         form.Show();
         script(form.Controls.OfType<ModernDashboardView>().Single().MainToggle);
-    }
+    });
 
     private static void SetUserValue(string key, string name, int value)
     {

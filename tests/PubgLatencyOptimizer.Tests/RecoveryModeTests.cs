@@ -6,7 +6,7 @@ namespace PubgLatencyOptimizer.Tests;
 public sealed class RecoveryModeTests
 {
     [Fact]
-    public void GameRunningIsShownBeforeTheRestore()
+    public void GameRunningIsShownBeforeTheRestore() => TestEnvironment.OnUiThread(() =>
     {
         using var dialog = new RecoveryModeForm(
             () => RecoveryModeSnapshot.Capture(new AppSettings { NetworkAdapterRestartPending = true }, gameRunning: true),
@@ -19,10 +19,10 @@ public sealed class RecoveryModeTests
         // An action that throws ends as a failure the dialog shows, not as a crash.
         Click(dialog, "복구 실행");
         Assert.Contains(Texts(dialog), text => text.StartsWith("✕ 복구 실패", StringComparison.Ordinal));
-    }
+    });
 
     [Fact]
-    public void EnterWithNothingToRestoreClosesOnlyTheDialog()
+    public void EnterWithNothingToRestoreClosesOnlyTheDialog() => TestEnvironment.OnUiThread(() =>
     {
         using var dialog = new RecoveryModeForm(
             () => RecoveryModeSnapshot.Capture(new AppSettings(), gameRunning: false),
@@ -35,10 +35,10 @@ public sealed class RecoveryModeTests
 
         Assert.False(dialog.Visible);
         Assert.False(dialog.ExitRequested);
-    }
+    });
 
     [Fact]
-    public void ClosingHidesToTheTrayWhoseMenuReopensAndExitsSavingTheSettings()
+    public void ClosingHidesToTheTrayWhoseMenuReopensAndExitsSavingTheSettings() => TestEnvironment.OnUiThread(() =>
     {
         TestEnvironment.ResetDataFolder();
         Assert.True(new AppSettings { PublicSafetyNoticeAccepted = true }.Save());
@@ -98,10 +98,10 @@ public sealed class RecoveryModeTests
         {
             form.Dispose();
         }
-    }
+    });
 
     [Fact]
-    public void HelpLinkAndF1ShowOneHelpWindowThatReopensAfterClosing()
+    public void HelpLinkAndF1ShowOneHelpWindowThatReopensAfterClosing() => TestEnvironment.OnUiThread(() =>
     {
         TestEnvironment.ResetDataFolder();
         using var form = new MainForm();
@@ -126,14 +126,14 @@ public sealed class RecoveryModeTests
         Assert.NotSame(help, reopened);
         Assert.True(reopened.Visible);
         reopened.Close();
-    }
+    });
 
     [Fact]
-    public void RecoveryUiSelfTestPasses()
+    public void RecoveryUiSelfTestPasses() => TestEnvironment.OnUiThread(() =>
     {
         var failures = new List<string>();
         Assert.True(PublicRecoveryMode.RunUiSelfTest(failures.Add), string.Join("\n", failures));
-    }
+    });
 
     private static List<string> Texts(Control root)
         => root.Controls.Cast<Control>().SelectMany(control => Texts(control).Prepend(control.Text)).ToList();

@@ -3,7 +3,7 @@ namespace PubgLatencyOptimizer.Tests;
 public sealed class StartupTests
 {
     [Fact]
-    public void FirstStartShowsTheDashboardAndWritesNothing()
+    public void FirstStartShowsTheDashboardAndWritesNothing() => TestEnvironment.OnUiThread(() =>
     {
         TestEnvironment.ResetDataFolder();
         ApplicationConfiguration.Initialize();
@@ -15,10 +15,10 @@ public sealed class StartupTests
         var dashboard = form.Controls.OfType<ModernDashboardView>().Single();
         Assert.False(dashboard.MainToggle.Checked);
         Assert.False(File.Exists(AppSettings.FilePath));
-    }
+    });
 
     [Fact]
-    public void AlwaysOnTopIsSavedWhenTickedAndTheNextStartBeginsOnTop()
+    public void AlwaysOnTopIsSavedWhenTickedAndTheNextStartBeginsOnTop() => TestEnvironment.OnUiThread(() =>
     {
         TestEnvironment.ResetDataFolder();
         using (var form = new MainForm())
@@ -35,5 +35,5 @@ public sealed class StartupTests
         Application.DoEvents();
         Assert.True(next.Controls.OfType<ModernDashboardView>().Single().AlwaysOnTopCheck.Checked);
         Assert.True(next.TopMost);
-    }
+    });
 }

@@ -8,7 +8,7 @@ public sealed class SystemCheckTests
     private const string PubgUninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 578080";
 
     [Fact]
-    public void CheckButtonWritesTheStagedReportOfThisMachine()
+    public void CheckButtonWritesTheStagedReportOfThisMachine() => TestEnvironment.OnUiThread(() =>
     {
         TestEnvironment.ResetDataFolder();
         var gameFolder = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "PUBG")).FullName;
@@ -43,7 +43,7 @@ public sealed class SystemCheckTests
         {
             Registry.LocalMachine.DeleteSubKeyTree(PubgUninstallKey, false);
         }
-    }
+    });
 
     [Fact]
     public void StageStatusesFollowWhatWasRead()

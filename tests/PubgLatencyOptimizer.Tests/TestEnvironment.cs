@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 
 namespace PubgLatencyOptimizer.Tests;
 
@@ -9,6 +11,8 @@ namespace PubgLatencyOptimizer.Tests;
 internal static class TestEnvironment
 {
     public static string Root { get; } = Path.Combine(Path.GetTempPath(), "pubg-optimizer-tests-" + Guid.NewGuid().ToString("N"));
+
+    private static readonly BlockingCollection<Action> UiWork = new();
 
     [ModuleInitializer]
     internal static void Initialize()
@@ -22,6 +26,31 @@ internal static class TestEnvironment
         typeof(Microsoft.Win32.RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler")?
             .GetField("user_store", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?
             .SetValue(null, Path.Combine(Root, "home", ".mono", "registry"));
+        // Mono's WinForms posts every await continuation to the thread that first made its
+        // synchronization context, so all forms live on this one thread, as in the program.
+        new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var work in UiWork.GetConsumingEnumerable())
+                work();
+        }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>
+    /// Runs test code that shows forms on the forms' thread and rethrows what it throws.
+    /// </summary>
+    public static void OnUiThread(Action body)
+    {
+        ExceptionDispatchInfo? failure = null;
+        using var done = new ManualResetEventSlim();
+        UiWork.Add(() =>
+        {
+            try { body(); }
+            catch (Exception exception) { failure = ExceptionDispatchInfo.Capture(exception); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        failure?.Throw();
     }
 
     /// <summary>
