@@ -57,7 +57,7 @@ internal sealed partial class MainForm : Form
             ShowInTaskbar = false;
             _trayTipShown = true;
         }
-        var icon = new Label
+        var titleLabel = new Label
         {
             AutoSize = true,
             Font = new Font("Malgun Gothic", 12F, FontStyle.Bold, GraphicsUnit.Point),
@@ -194,7 +194,7 @@ internal sealed partial class MainForm : Form
         helpLink.LinkClicked += (_, _) => ShowHelpPage();
 
         Controls.AddRange([
-            icon, _statusLabel, _detailLabel, _mainCheck, _vbsCheck,
+            titleLabel, _statusLabel, _detailLabel, _mainCheck, _vbsCheck,
             systemCheckButton, receiptButton, diagnosticButton, killListButton, helpButton, _presentMonBenchmarkButton,
             helpLink, credit, _alwaysOnTopCheck
         ]);

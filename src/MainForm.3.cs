@@ -34,7 +34,6 @@ internal sealed partial class MainForm : Form
             return false;
         }
 
-        var success = false;
         string? applyError = null;
         await _applyLock.WaitAsync();
         try
@@ -62,18 +61,17 @@ internal sealed partial class MainForm : Form
             SetTogglesEnabled(false);
             var optimizeEnabled = _mainCheck.Checked;
             var vbsEnabled = _vbsCheck.Checked && BuildProfile.EnableVbsTweaks;
-            var apply = new cn
+            var apply = new ApplyOperation
             {
-                aoq = new ApplyScope { any = this, deferNonRuntimeIfGameRunning = deferNonRuntimeIfGameRunning, allowNetworkAdapterRestart = allowNetworkAdapterRestart },
+                scope = new ApplyScope { owner = this, deferNonRuntimeIfGameRunning = deferNonRuntimeIfGameRunning, allowNetworkAdapterRestart = allowNetworkAdapterRestart },
                 optimizeEnabled = optimizeEnabled,
                 vbsEnabled = vbsEnabled
             };
             _verificationSummary = "";
-            const StringComparison ordinal = StringComparison.Ordinal;
             // Probes that touch the network stack, the registry and the capability service run off
             // the UI thread. Only plain values come back, and the UI reads happen before this
             // point.
-            var (deferNonRuntime, pingRegistry, inputRegistry, advancedPower, capabilityChanged, registryRemovalPending) = await Task.Run(() =>
+            var (deferNonRuntime, networkPending, inputPending, powerPending, capabilityChanged, registryRemovalPending) = await Task.Run(() =>
             {
                 var refreshRuntimeControlled = false;
                 _runtimeBooster.ObserveGame(ref refreshRuntimeControlled);
@@ -85,7 +83,7 @@ internal sealed partial class MainForm : Form
                 var network = NetworkInterface
                     .GetAllNetworkInterfaces()
                     .Any(nic =>
-                        nic.Name.StartsWith(PingOptimizer.AdapterPrefix, ordinal) &&
+                        nic.Name.StartsWith(PingOptimizer.AdapterPrefix, StringComparison.Ordinal) &&
                         nic.OperationalStatus != OperationalStatus.NotPresent);
                 var input = InputLagOptimizer.ShouldPrepareBeforeGame() ||
                     InputLagOptimizer.HasLegacyRuntimeVendorAffinityPending(_settings);
@@ -113,12 +111,12 @@ internal sealed partial class MainForm : Form
                 // A registry removal is pending only while optimizing and while capabilities ask
                 // for non-runtime changes to be delayed, and only if legacy DPE state or a saved
                 // DPC watchdog override still needs cleaning up.
-                var fallbackRemoval = optimizeEnabled &&
+                var registryRemoval = optimizeEnabled &&
                     requiredCapabilities.ShouldDelayNonRuntimeMutations(out _) &&
                         (InputLagOptimizer.HasLegacyMemoryDpeMigrationPending(_settings) ||
                          InputLagOptimizer.HasLegacyDpeJournalRestorePending(_settings) ||
                          _settings.OriginalDpcWatchdogTimeoutOverrideMicroseconds.HasValue);
-                return (deferNonRuntimeValue, network, input, power, capabilityFingerprintChanged, fallbackRemoval);
+                return (deferNonRuntimeValue, network, input, power, capabilityFingerprintChanged, registryRemoval);
             });
             if (_closing)
                 return false;
@@ -153,16 +151,15 @@ internal sealed partial class MainForm : Form
                 !_settings.ApplyInProgress &&
                 !registryRemovalPending &&
                 !HasPendingRestore(optimizeEnabled, vbsEnabled) &&
-                !pingRegistry &&
-                !inputRegistry &&
-                !advancedPower &&
+                !networkPending &&
+                !inputPending &&
+                !powerPending &&
                 !capabilityChanged && _settings.AppliedVersion == BuildFingerprint &&
                 DateTime.UtcNow - _settings.LastFullApplyUtc is var applyAge &&
                 applyAge >= TimeSpan.Zero && applyAge < TimeSpan.FromDays(7);
 
             var interruptedBySessionStart = false;
             var staticApplyCompleted = lightStart;
-            var startupRegistrationPrepared = false;
             // When work is deferred, the apply still runs with lightStart forced true, so only
             // runtime items change now. The pending flags make RunDeferredWorkAfterGameAsync
             // finish the rest after the game ends.
@@ -186,8 +183,7 @@ internal sealed partial class MainForm : Form
             // skipped.
             if (_closing)
             {
-                success = error == null;
-                return success;
+                return error == null;
             }
             var workDeferred = staticApplyDeferred || interruptedBySessionStart;
             // A session can start while the apply is running. A full apply that was meant to be
@@ -200,8 +196,7 @@ internal sealed partial class MainForm : Form
             }
             if (_closing)
             {
-                success = error == null;
-                return success;
+                return error == null;
             }
             if (interruptedBySessionStart)
             {
@@ -226,13 +221,12 @@ internal sealed partial class MainForm : Form
                 if (legacyMemoryDpeRebootNeeded)
                     applyError += " DPE 변경 반영을 위해 Windows 재부팅이 필요합니다.";
                 _detailLabel.Text = "적용 오류: " + applyError;
-                return success;
+                return false;
             }
             var runtimeSnapshot = await Task.Run(PubgTargets.GetRuntimeProcessSnapshot);
             if (_closing)
             {
-                success = true;
-                return success;
+                return true;
             }
             var gameRunning = runtimeSnapshot.GameProcessIds.Count > 0;
             var sessionActive = gameRunning || runtimeSnapshot.LauncherRunning;
@@ -253,8 +247,7 @@ internal sealed partial class MainForm : Form
                     var verification = await Task.Run(() => VerifyPubgLatency(true));
                     if (_closing)
                     {
-                        success = true;
-                        return success;
+                        return true;
                     }
                     _verificationSummary =
                         verification.Passed
@@ -263,13 +256,11 @@ internal sealed partial class MainForm : Form
                 }
                 else if (!workDeferred && (explicitRuntimeCheck || !sessionActive))
                 {
-                    var forcedPstate = explicitRuntimeCheck;
                     var verification = await Task.Run(() =>
-                        forcedPstate ? VerifyPubgStartupConsistent() : VerifyPubgOptimization());
+                        explicitRuntimeCheck ? VerifyPubgStartupConsistent() : VerifyPubgOptimization());
                     if (_closing)
                     {
-                        success = true;
-                        return success;
+                        return true;
                     }
                     // A null result means verification could not finish now. It is treated like a
                     // deferral, so it is retried after the game.
@@ -330,7 +321,6 @@ internal sealed partial class MainForm : Form
                 }
             }
 
-            success = true;
             var adapterRestartPending = _settings.NetworkAdapterRestartPending;
             if (rebootNeeded || adapterRestartPending || legacyMemoryDpeRebootNeeded)
             {
@@ -377,7 +367,7 @@ internal sealed partial class MainForm : Form
             _applyLock.Release();
         }
 
-        return success;
+        return true;
     }
 
     /// <summary>
@@ -677,8 +667,6 @@ internal sealed partial class MainForm : Form
 
     private void SetReadinessCard(string headline, string detail, ReadinessTone tone)
     {
-        _statusLabel.Text = headline;
-        // The raw headline is overwritten by the formatted one on the next line.
         _statusLabel.Text = FormatPublicStatusHeadline(headline, tone);
         _detailLabel.Text = detail;
         SetReadinessTone(tone);

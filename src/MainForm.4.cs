@@ -30,7 +30,7 @@ namespace PubgLatencyOptimizer
                 // session state.
                 if (_dpcRunning)
                 {
-                    RefreshRuntimeBoosterAsync();
+                    RefreshRuntimeBooster();
                     return;
                 }
 
@@ -131,7 +131,7 @@ namespace PubgLatencyOptimizer
                 // A change in the game PID set or the launcher state forces a booster refresh that
                 // bypasses the 5 s dispatch throttle.
                 if (!_deferredWorkRunning)
-                    RefreshRuntimeBoosterAsync(gameProcessSetChanged ||
+                    RefreshRuntimeBooster(gameProcessSetChanged ||
                         previousLauncherRunning != launcherRunning,
                         _gameRunningForStatus, launcherRunning);
                 if (gameProcessIds.Count == 0)
@@ -453,7 +453,7 @@ namespace PubgLatencyOptimizer
         /// with a 5 s throttle unless forced. A force request made while one is busy is remembered
         /// in _boosterForceRefreshPending.
         /// </summary>
-        private void RefreshRuntimeBoosterAsync(bool forceRefresh = false,
+        private void RefreshRuntimeBooster(bool forceRefresh = false,
             bool? knownGameRunning = null, bool? knownLauncherRunning = null)
         {
             if (forceRefresh)
@@ -589,7 +589,7 @@ namespace PubgLatencyOptimizer
                                 if (Volatile.Read(ref _boosterForceRefreshPending) != 0 &&
                                     !_closing)
                                 {
-                                    RefreshRuntimeBoosterAsync(false,
+                                    RefreshRuntimeBooster(false,
                                         _gameRunningForStatus, _launcherRunningForStatus);
                                 }
                             }));

@@ -8,18 +8,18 @@ internal sealed partial class MainForm : Form
     private const long ExitTimeoutMs = 8000;
 
     /// <summary>
-    /// Caller values of one apply run, shared with the apply body in cn.
+    /// Caller values of one apply run, shared with the apply body in ApplyOperation.
     /// </summary>
     private sealed class ApplyScope
     {
-        public MainForm any = null!;
+        public MainForm owner = null!;
         public bool deferNonRuntimeIfGameRunning;
         public bool allowNetworkAdapterRestart;
     }
 
-    private sealed partial class cn
+    private sealed partial class ApplyOperation
     {
-        public ApplyScope aoq = null!;
+        public ApplyScope scope = null!;
         public bool optimizeEnabled;
         public bool vbsEnabled;
         public bool lightStart;
@@ -154,8 +154,8 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// "stopped" when no game session is starting or running; otherwise the name of the game
-    /// process that is up, or "launcher" while only a launcher runs.
+    /// "running" while a game process is up, "launcher" while only a launcher runs (or, for a
+    /// deferral, while the booster still holds a session), otherwise "stopped".
     /// </summary>
     private string BuildPreparationState(bool forDeferral)
     {

@@ -72,7 +72,7 @@ internal sealed class RuntimeBooster : IDisposable
             _enabled = enabled && BuildProfile.EnableRuntimeBooster;
     }
 
-    public void ApplyBenchmarkState(bool optimized, bool unknownSecondFlag) => Apply(optimized);
+    public void ApplyBenchmarkState(bool optimized, bool unused) => Apply(optimized);
 
     /// <summary>
     /// Updates the session from the running processes without acting on it. The flag is set while a
