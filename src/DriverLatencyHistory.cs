@@ -41,11 +41,11 @@ internal static class DriverLatencyHistory
                 .OrderByDescending(pair => pair.Value).ThenBy(pair => pair.Key).ToArray();
             // Driver names come from report text, so each entry is HTML-encoded before it is put
             // into the markup.
-            var text2 = recurring.Length == 0
+            var trendText = recurring.Length == 0
                 ? "최근 검사들에서 같은 드라이버가 반복해서 눈에 띄지 않았습니다."
                 : $"최근 {reportCount}회 중 반복 관찰: " +
                   string.Join(", ", recurring.Select(pair => WebUtility.HtmlEncode($"{pair.Key} ({pair.Value}회)"))) + ".";
-            return "<section class='trend'><h2>최근 검사 추세</h2><p>" + text2 +
+            return "<section class='trend'><h2>최근 검사 추세</h2><p>" + trendText +
                    "</p><small>단발 값보다 같은 드라이버가 여러 검사에서 반복되는지가 더 중요합니다.</small></section>";
         }
         catch
@@ -90,10 +90,10 @@ internal static class DriverLatencyHistory
             var withCurrent = BuildHtml(directory, report);
             // One saved file and no current report is a single report, so the result must be
             // empty.
-            var withoutBaseline = BuildHtml(directory, null);
+            var withoutCurrent = BuildHtml(directory, null);
             return withCurrent.Contains("최근 2회 중 반복 관찰", StringComparison.Ordinal) &&
                    withCurrent.Contains("dxgkrnl.sys", StringComparison.OrdinalIgnoreCase) &&
-                   string.IsNullOrEmpty(withoutBaseline);
+                   string.IsNullOrEmpty(withoutCurrent);
         }
         finally
         {

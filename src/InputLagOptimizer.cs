@@ -15,7 +15,7 @@ internal sealed class InputLagOptimizer
     private const string LegacyBoosterCategory = "Booster";
     private const string ProcessorSubgroup = "SUB_PROCESSOR";
     private const string MaximumProcessorState = "PROCTHROTTLEMAX";
-    private const int MaximumProcessorStateTarget = 100;
+    internal const int MaximumProcessorStateTarget = 100;
     private const string MemoryManagementKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management";
     private const string DisablePagingExecutive = "DisablePagingExecutive";
 

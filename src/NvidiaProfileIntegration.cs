@@ -288,10 +288,10 @@ internal sealed class NvidiaProfileIntegration
         // Single throws unless the snapshot holds exactly one entry with this ID, which stops the
         // apply before anything is saved.
         NvidiaDrsSettingSnapshot powerSetting = snapshot.Settings.Single(
-            static setting => setting.SettingId == 0x1057EB71U);
+            static setting => setting.SettingId == NvidiaProfileOptimizer.PreferredPStateId);
 
         return new NvidiaPreferredPStateSnapshot(
-            1,
+            NvidiaProfileOptimizer.LegacySchemaVersion,
             snapshot.ApplicationName,
             snapshot.ProfileName,
             powerSetting.EffectiveValue,
@@ -306,7 +306,7 @@ internal sealed class NvidiaProfileIntegration
         // A snapshot that includes this setting ID gets the shader-cache wording; without it, only
         // the performance wording is used.
         bool managesShaderCache = snapshot.Settings.Any(static setting =>
-            setting.SettingId == 0x00198FFFU);
+            setting.SettingId == NvidiaProfileOptimizer.ShaderDiskCacheId);
         if (!managesShaderCache)
         {
             return changed

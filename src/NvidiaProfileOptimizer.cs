@@ -9,11 +9,11 @@ namespace PubgLatencyOptimizer;
 internal static class NvidiaProfileOptimizer
 {
     private const int SnapshotSchemaVersion = 2;
-    private const int LegacySchemaVersion = 1;
+    internal const int LegacySchemaVersion = 1;
     private const string PubgApplicationName = "tslgame.exe";
-    private const uint PreferredPStateId = 0x1057EB71U;
+    internal const uint PreferredPStateId = 0x1057EB71U;
     private const uint PreferMaximumPerformance = 1U;
-    private const uint ShaderDiskCacheId = 0x00198FFFU;
+    internal const uint ShaderDiskCacheId = 0x00198FFFU;
     private const uint ShaderDiskCacheOn = 1U;
     private const int DwordType = 0;
 

@@ -34,7 +34,7 @@ internal static partial class OptimizationEffectValidation
             throw new InvalidOperationException("같은 OFF 또는 ON 상태가 두 라운드에서 동일하게 재현되지 않았습니다.");
         var csvFiles = samples.Select(sample => sample.RawCsvFile).ToArray();
         var csvHashes = samples.Select(sample => sample.RawCsvSha256).ToArray();
-        static string FirstOrder(bool baselineFirst) => baselineFirst ? "OFF → ON" : "ON → OFF";
+        static string OrderLabel(bool baselineFirst) => baselineFirst ? "OFF → ON" : "ON → OFF";
         // Four distinct file names and four distinct hashes are required, so a copied CSV under a
         // new name is still rejected by its hash.
         if (csvFiles.Distinct(StringComparer.OrdinalIgnoreCase).Count() != samples.Length || csvHashes.Distinct(StringComparer.OrdinalIgnoreCase).Count() != samples.Length)
@@ -55,10 +55,10 @@ internal static partial class OptimizationEffectValidation
         sb.AppendLine(BuildProfile.EnableRuntimeBooster
             ? "[방식] 정적 최적화와 서비스 상태를 고정하고 0.5ms·렌더 QoS OFF/ON을 각각 45초 × 2회 측정한 뒤 반대 순서로 반복"
             : "[방식] 같은 Windows 부팅에서 OFF와 ON을 각각 45초 × 2회 측정하고, 반대 순서로 한 번 더 반복");
-        sb.AppendLine($"[1차 순서] {FirstOrder(firstBaselineMeasuredFirst)}");
+        sb.AppendLine($"[1차 순서] {OrderLabel(firstBaselineMeasuredFirst)}");
         sb.AppendLine($"  평균 {Signed(firstFrame.AverageDelta)} | 1% Low {Signed(firstFrame.OnePercentLowDelta)} | " +
                       $"0.1% Low {Signed(firstFrame.PointOnePercentLowDelta)} | 판정 {(firstFrame.PreliminarySignal ? "개선 신호" : "통과 아님")}");
-        sb.AppendLine($"[2차 순서] {FirstOrder(secondBaselineMeasuredFirst)}");
+        sb.AppendLine($"[2차 순서] {OrderLabel(secondBaselineMeasuredFirst)}");
         sb.AppendLine($"  평균 {Signed(secondFrame.AverageDelta)} | 1% Low {Signed(secondFrame.OnePercentLowDelta)} | " +
                       $"0.1% Low {Signed(secondFrame.PointOnePercentLowDelta)} | 판정 {(secondFrame.PreliminarySignal ? "개선 신호" : "통과 아님")}");
         sb.AppendLine();

@@ -11,21 +11,21 @@ internal static partial class OptimizationEffectValidation
 {
     private static readonly string[] RequiredConditionComponents =
     [
-        "registry-system",
-        "power",
-        "nic",
-        "nvidia",
-        "unicorn-network"
+        RegistrySystemComponent,
+        PowerComponent,
+        NicComponent,
+        NvidiaComponent,
+        UnicornNetworkComponent
     ];
 
     private static readonly IReadOnlyDictionary<string, string> ConditionComponentLabels =
         new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["registry-system"] = "레지스트리/시스템",
-            ["power"] = "전원",
-            ["nic"] = "NIC",
-            ["nvidia"] = "NVIDIA",
-            ["unicorn-network"] = "Unicorn 서비스/소유 WinDivert"
+            [RegistrySystemComponent] = "레지스트리/시스템",
+            [PowerComponent] = "전원",
+            [NicComponent] = "NIC",
+            [NvidiaComponent] = "NVIDIA",
+            [UnicornNetworkComponent] = "Unicorn 서비스/소유 WinDivert"
         };
 
     private static readonly JsonSerializerOptions JsonOptions = new()
@@ -50,9 +50,9 @@ internal static partial class OptimizationEffectValidation
             // version-based fingerprint could pass by accident.
             var versionResourceAbsent = string.IsNullOrWhiteSpace(versionInfo.FileVersion)
                 && string.IsNullOrWhiteSpace(versionInfo.ProductVersion);
-            var capturedDevice = PubgTargets.TryGetFileIdentityFingerprint(fixturePath, out var first);
+            var fingerprintCaptured = PubgTargets.TryGetFileIdentityFingerprint(fixturePath, out var first);
             // Two reads of an unchanged file must give the same fingerprint, compared ordinally.
-            var repeatedDevice = PubgTargets.TryGetFileIdentityFingerprint(fixturePath, out var second)
+            var fingerprintRepeatable = PubgTargets.TryGetFileIdentityFingerprint(fixturePath, out var second)
                 && first.Equals(second, StringComparison.Ordinal);
             // The stream is closed by the using statement before the next fingerprint read.
             // Appending a single byte must be enough to change the fingerprint.
@@ -63,7 +63,7 @@ internal static partial class OptimizationEffectValidation
             // Once the file is deleted, fingerprinting must report failure instead of returning a
             // stale value.
             var missingFixture = !PubgTargets.TryGetFileIdentityFingerprint(fixturePath, out _);
-            var deviceIdentityHasFullCertainty = versionResourceAbsent && capturedDevice && repeatedDevice && changedContent && missingFixture;
+            var fileIdentityChecksPassed = versionResourceAbsent && fingerprintCaptured && fingerprintRepeatable && changedContent && missingFixture;
 
             // Frametimes in ms: 9900 at 4, 90 at 10 and 10 at 20. The mean is 40700 / 10000 = 4.07
             // ms, about 245.7 fps. The worst 1% (100 frames) averages 1100 / 100 = 11 ms, about
@@ -91,11 +91,11 @@ internal static partial class OptimizationEffectValidation
                 PointOnePercentLowFps = 100 * 0.999f
             }).ToArray();
             ValidatePhases(false, phases);
-            var booleanMismatchRejected = false;
+            var boosterMismatchRejected = false;
             // A Booster flag that differs between phases of the same state must be rejected. The
             // flag is reset afterwards so that later steps reuse consistent phases.
             phases[1].BoosterEnabled = true;
-            try { ValidatePhases(false, phases); } catch (InvalidOperationException) { booleanMismatchRejected = true; }
+            try { ValidatePhases(false, phases); } catch (InvalidOperationException) { boosterMismatchRejected = true; }
             phases[1].BoosterEnabled = false;
             var repeats = CalculateRepeatMetrics(phases.Select(phase => (phase.PhaseNumber, (IReadOnlyList<double>)phase.FrametimeMs)));
             overall.Repeats = repeats.ToList();
@@ -115,14 +115,14 @@ internal static partial class OptimizationEffectValidation
                 ServiceStates = phases[0].RuntimeState.ServiceStates,
                 PriorityVerifiedProcessCount = phases[0].RuntimeState.PriorityVerifiedProcessCount
             };
-            var runtimeConditionsCurrent = string.Equals(
+            var requestedEnabledIgnored = string.Equals(
                 NormalizeRuntimeConditions(phases[0].RuntimeState),
                 NormalizeRuntimeConditions(expectedRuntimeState),
                 StringComparison.Ordinal);
 
             var defaultState = new EffectValidationState();
             // A default state must still yield a usable runtime comparison state.
-            var compatibleFallback = GetNextRuntimeComparisonState(defaultState);
+            var newSessionStartsOn = GetNextRuntimeComparisonState(defaultState);
             ValidateStateStructure(defaultState);
             var missingOriginalStateRejected = false;
             // Claiming the original state was captured without any stored original state must be
@@ -133,9 +133,9 @@ internal static partial class OptimizationEffectValidation
 
             // Schema 3 to 6 with protocols v1 to v4 must each raise the legacy exception, not a
             // generic data error.
-            var oldVersion = new EffectValidationState { SchemaVersion = 3, ProtocolVersion = "quick-effect-v1" };
+            var v1State = new EffectValidationState { SchemaVersion = 3, ProtocolVersion = "quick-effect-v1" };
             var v1Rejected = false;
-            try { ValidateStateStructure(oldVersion); } catch (LegacyEffectStateException) { v1Rejected = true; }
+            try { ValidateStateStructure(v1State); } catch (LegacyEffectStateException) { v1Rejected = true; }
             var v2State = new EffectValidationState { SchemaVersion = 4, ProtocolVersion = "quick-effect-v2" };
             var v2Rejected = false;
             try { ValidateStateStructure(v2State); } catch (LegacyEffectStateException) { v2Rejected = true; }
@@ -147,12 +147,12 @@ internal static partial class OptimizationEffectValidation
             try { ValidateStateStructure(v4State); } catch (LegacyEffectStateException) { v4Rejected = true; }
             // A pending network adapter restart left in settings counts as a pending reboot.
             var legacySettings = new AppSettings { NetworkAdapterRestartPending = true };
-            var legacyPendingRejected = HasPendingReboot(legacySettings);
+            var adapterRestartCountsAsPending = HasPendingReboot(legacySettings);
             legacySettings.NetworkAdapterRestartPending = false;
             legacySettings.LegacyDpeRebootBootMarker = "BOOTID:SELFTEST";
             // The outcome for a legacy boot marker depends on the build profile: it counts as
             // pending only in non-public builds.
-            var fixedKernelMarkerIgnores = HasPendingReboot(legacySettings) ==
+            var legacyDpeMarkerFollowsBuildProfile = HasPendingReboot(legacySettings) ==
                                            !BuildProfile.IsPublicDistribution;
 
             var requiredComponents = RequiredConditionComponents.ToDictionary(
@@ -220,10 +220,10 @@ internal static partial class OptimizationEffectValidation
             // the direction is inconsistent. In the second case, repeat 2 drops to 78, which must
             // not count as stable.
             var baselineFrames = CreateFrames(100, 80, 60, (100, 80, 60, 5000), (100, 80, 60, 5000));
-            var improvement = EvaluateFrameEvidence(
+            var inconsistentRepeats = EvaluateFrameEvidence(
                 baselineFrames,
                 CreateFrames(102.5, 82, 62, (103, 85, 62, 5000), (102, 79, 62, 5000)));
-            var antiCollapse = EvaluateFrameEvidence(
+            var unstableOnePercentLow = EvaluateFrameEvidence(
                 baselineFrames,
                 CreateFrames(105, 83, 65, (105, 88, 65, 5000), (105, 78, 65, 5000)));
             var preliminarySignal = EvaluateFrameEvidence(
@@ -234,10 +234,10 @@ internal static partial class OptimizationEffectValidation
                 baselineFrames,
                 CreateFrames(105, 86, 64, (105, 86, 64, 2999), (105, 86, 64, 5000)));
             // A verdict needs two rounds measured in opposite orders. Two rounds that both
-            // measured the optimized state first are not opposite and cannot verify.
+            // measured the baseline first are not opposite and cannot verify.
             var orderedVerification = EvaluateConsensusEvidence(preliminarySignal, firstBaselineMeasuredFirst: true, preliminarySignal, secondBaselineMeasuredFirst: false);
-            var orderedVerificationWithOldFinder = EvaluateConsensusEvidence(preliminarySignal, firstBaselineMeasuredFirst: true, preliminarySignal, secondBaselineMeasuredFirst: true);
-            var sameOrder = EvaluateConsensusEvidence(preliminarySignal, firstBaselineMeasuredFirst: true, improvement, secondBaselineMeasuredFirst: false);
+            var sameOrderVerification = EvaluateConsensusEvidence(preliminarySignal, firstBaselineMeasuredFirst: true, preliminarySignal, secondBaselineMeasuredFirst: true);
+            var oppositeOrderWithFailingRound = EvaluateConsensusEvidence(preliminarySignal, firstBaselineMeasuredFirst: true, inconsistentRepeats, secondBaselineMeasuredFirst: false);
 
             // The NVIDIA target is restored so that the state structure checks below start from a
             // passing snapshot.
@@ -280,9 +280,9 @@ internal static partial class OptimizationEffectValidation
             preparedReverse.Stage = StageCompleted;
             preparedReverse.BaselineOff = CreateValidRawSample(false, structureStart.AddMinutes(3), "d-off");
             preparedReverse.LastReportFile = "verified.txt";
-            var unifiedExternalDeviceAccepted = true;
+            var preparedCompletedAccepted = true;
             try { ValidateStateStructure(preparedReverse); }
-            catch { unifiedExternalDeviceAccepted = false; }
+            catch { preparedCompletedAccepted = false; }
 
             // Here off (minute 2) precedes on (minute 3), the same order as the first round, so
             // the completed state must be rejected.
@@ -325,7 +325,7 @@ internal static partial class OptimizationEffectValidation
             var baselineMissingDns = CreateNetworkMetrics("192.0.2.2", "dns", 10d, 0, "192.0.2.254");
             var optimizedMissingDns = CreateNetworkMetrics("192.0.2.2", "dns", 10d, 0, "192.0.2.254");
             // If the gateway is unchanged and DNS has no replies, the result is no threshold
-            // crossing. A DNS target alone without replies leaves the status at its default value.
+            // crossing. A DNS target alone without replies leaves the status Unavailable.
             var gatewayStatus = GetNetworkVerdict([gatewayBaseline, baselineMissingDns], [gatewayOptimized, optimizedMissingDns]).Status;
             var dnsUnavailableNoDecision = GetNetworkVerdict([baselineMissingDns], [optimizedMissingDns]).Status;
             var latencyImprovement = GetNetworkVerdict(
@@ -338,35 +338,35 @@ internal static partial class OptimizationEffectValidation
                 [CreateNetworkMetrics("192.0.2.1", "gateway", 7d, PingSamples, "192.0.2.254"), CreateNetworkMetrics("192.0.2.2", "dns", 13d, PingSamples, "192.0.2.254")]).Status;
             // If the gateway differs between states for the same target, no comparison can be
             // made.
-            var targetChangedExactAlias = GetNetworkVerdict(
+            var gatewayChangedStatus = GetNetworkVerdict(
                 [gatewayBaseline],
                 [CreateNetworkMetrics("192.0.2.1", "gateway", 10d, PingSamples, "192.0.2.253")]).Status;
             return overall.Frames == 10000 && overall.AverageFps > 240 && overall.AverageFps < 250
                    && overall.OnePercentLowFps > 90 && overall.OnePercentLowFps < 92 && overall.PointOnePercentLowFps == 50
                    && overall.P99FrametimeMs == 4 && overall.Over16Ms == 10
-                   && deviceIdentityHasFullCertainty && shortSeries && booleanMismatchRejected
+                   && fileIdentityChecksPassed && shortSeries && boosterMismatchRejected
                    && missingOriginalStateRejected && v1Rejected && v2Rejected && v3Rejected && v4Rejected
-                   && compatibleFallback
-                   && legacyPendingRejected && fixedKernelMarkerIgnores
-                   && runtimeConditionsValid && runtimeConditionsCurrent
-                   && !improvement.RepeatDirectionConsistent && !antiCollapse.Stable
+                   && newSessionStartsOn
+                   && adapterRestartCountsAsPending && legacyDpeMarkerFollowsBuildProfile
+                   && runtimeConditionsValid && requestedEnabledIgnored
+                   && !inconsistentRepeats.RepeatDirectionConsistent && !unstableOnePercentLow.Stable
                    && preliminarySignal.PreliminarySignal && !shortMetricEvidence.Stable
                    && orderedVerification.Verified
-                   && !orderedVerificationWithOldFinder.OppositeOrder && !orderedVerificationWithOldFinder.Verified
-                   && sameOrder.OppositeOrder && !sameOrder.Verified
+                   && !sameOrderVerification.OppositeOrder && !sameOrderVerification.Verified
+                   && oppositeOrderWithFailingRound.OppositeOrder && !oppositeOrderWithFailingRound.Verified
                    && tamperedComponentRejected
                    && measurementDecisionValid && wrongModeRejected
-                   && preparedReverseAccepted && preparedFinalAccepted && unifiedExternalDeviceAccepted
+                   && preparedReverseAccepted && preparedFinalAccepted && preparedCompletedAccepted
                    && invalidCompletedRejected
                    && tamperedRawRejected
                    && IsEligibleNetworkTarget(nearlyFullTarget)
                    && lossySeries.JitterMs == -1d
                    && IsEligibleNetworkTarget(toleratedLoss) && !IsEligibleNetworkTarget(excessiveLoss)
                    && gatewayStatus == NetworkComparisonStatus.NoThresholdCrossing
-                   && dnsUnavailableNoDecision == default(NetworkComparisonStatus)
+                   && dnsUnavailableNoDecision == NetworkComparisonStatus.Unavailable
                    && latencyImprovement == NetworkComparisonStatus.ImprovementSignal
                    && latencyRegression == NetworkComparisonStatus.WorseningSignal
-                   && targetChangedExactAlias == NetworkComparisonStatus.Unavailable;
+                   && gatewayChangedStatus == NetworkComparisonStatus.Unavailable;
         }
         catch
         {

@@ -353,19 +353,19 @@ internal static class OptimizationVerifier
     /// </summary>
     internal static bool RunRestoreAccountingSelfTest()
     {
-        var missingOriginals = new VerificationContext();
-        AddRecoveryStateItem(missingOriginals, false, 3, false, false);
+        var offWithStoredOriginals = new VerificationContext();
+        AddRecoveryStateItem(offWithStoredOriginals, false, 3, false, false);
 
-        var retainedMarkers = new VerificationContext();
-        AddRecoveryStateItem(retainedMarkers, true, 3, false, true);
+        var onWithStoredOriginals = new VerificationContext();
+        AddRecoveryStateItem(onWithStoredOriginals, true, 3, false, true);
 
-        return missingOriginals.Issues.Count == 1 &&
-            missingOriginals.Issues[0].Contains("복구 대기 원본 3개", StringComparison.Ordinal) &&
-            missingOriginals.Items.Count == 1 &&
-            missingOriginals.Items[0].HasStoredOriginal &&
-            missingOriginals.Items[0].Status == OptimizationReceiptStatus.Warning &&
-            retainedMarkers.Issues.Count == 0 &&
-            retainedMarkers.Items.Count == 0;
+        return offWithStoredOriginals.Issues.Count == 1 &&
+            offWithStoredOriginals.Issues[0].Contains("복구 대기 원본 3개", StringComparison.Ordinal) &&
+            offWithStoredOriginals.Items.Count == 1 &&
+            offWithStoredOriginals.Items[0].HasStoredOriginal &&
+            offWithStoredOriginals.Items[0].Status == OptimizationReceiptStatus.Warning &&
+            onWithStoredOriginals.Issues.Count == 0 &&
+            onWithStoredOriginals.Items.Count == 0;
     }
 
     /// <summary>
@@ -526,7 +526,7 @@ internal static class OptimizationVerifier
 
         // Power is read last because it takes the abort probe and may be slow. The probe after it
         // still lets the caller cancel.
-        CheckPowerValue(context, "SUB_PROCESSOR", "PROCTHROTTLEMAX", 100, "CPU 최대 성능", shouldAbort,
+        CheckPowerValue(context, "SUB_PROCESSOR", "PROCTHROTTLEMAX", InputLagOptimizer.MaximumProcessorStateTarget, "CPU 최대 성능", shouldAbort,
             "전원 연결 시 CPU 최대 성능 상한을 100%로 유지해 전원 계획이 게임 성능을 제한하지 않게 합니다.");
         return !AbortRequested(shouldAbort);
     }
@@ -974,7 +974,7 @@ internal static class OptimizationVerifier
         if (gameRunning && BuildProfile.EnableGameTimerResolution)
         {
             context.CheckedCount++;
-            var currentResult = NativeMethods.NtQueryTimerResolution(
+            var queryStatus = NativeMethods.NtQueryTimerResolution(
                 out _,
                 out _,
                 out var currentResolution);
@@ -984,7 +984,7 @@ internal static class OptimizationVerifier
             {
                 context.Issues.Add("게임 중 이 프로그램의 0.5ms 타이머 요청이 활성화되지 않았습니다.");
             }
-            else if (currentResult < 0)
+            else if (queryStatus < 0)
             {
                 context.Issues.Add("게임 중 타이머 해상도 상태를 읽지 못했습니다.");
             }
@@ -1850,7 +1850,7 @@ if ($aborted) {{
         var restoreDescription = backupRecorded
             ? "전체 최적화 OFF 시 같은 장치·드라이버이고 현재값이 앱 적용값일 때만 원래 값으로 복원"
             : "변경 없음";
-        var correctStatus = !item.ReadSucceeded || !correct
+        var status = !item.ReadSucceeded || !correct
             ? OptimizationReceiptStatus.Warning
             : backupRecorded
                 ? OptimizationReceiptStatus.Applied
@@ -1864,7 +1864,7 @@ if ($aborted) {{
             expectedText,
             NetworkPropertyDescription(item.Keyword),
             restoreDescription,
-            correctStatus)
+            status)
         {
             HasStoredOriginal = backupRecorded
         }, countAsChecked: false);

@@ -222,17 +222,17 @@ internal static class PublicRecoveryMode
             new AppSettings { ApplyInProgress = true },
             gameRunning: true,
             legacyStartupCleanupPending: false);
-        // Both NVIDIA journals use the same process and program names, so they can pass the
+        // Both NVIDIA journals use the same application and profile names, so they can pass the
         // compatibility check below.
-        const int ingressRuleCount = 2;
-        const string runtimeProcessName = "tslgame.exe";
-        const string runtimeProgramName = "PLAYERUNKNOWN'S BATTLEGROUNDS";
+        const int profileSchemaVersion = 2;
+        const string applicationName = "tslgame.exe";
+        const string profileName = "PLAYERUNKNOWN'S BATTLEGROUNDS";
         var nvidiaProfile = new NvidiaPubgProfileSnapshot(
-            ingressRuleCount,
-            runtimeProcessName,
-            runtimeProgramName,
+            profileSchemaVersion,
+            applicationName,
+            profileName,
             [new NvidiaDrsSettingSnapshot(
-                274197361u,
+                NvidiaProfileOptimizer.PreferredPStateId,
                 0,
                 5u,
                 0u,
@@ -242,8 +242,8 @@ internal static class PublicRecoveryMode
         const uint nvidiaPriorPState = 5;
         var nvidiaPState = new NvidiaPreferredPStateSnapshot(
             1,
-            runtimeProcessName,
-            runtimeProgramName,
+            applicationName,
+            profileName,
             nvidiaPriorPState,
             NvidiaProfileSettingLocation.DefaultProfile,
             false);
