@@ -3,7 +3,7 @@ namespace PubgLatencyOptimizer;
 internal sealed class AdvancedOptimizer
 {
     /// <summary>
-    /// BCD element names cleared on every apply and restore; ApplyBootPerformanceTweaks counts only
+    /// BCD element names cleared on every apply and restore; RemoveRetiredBootOverrides counts only
     /// those actually found set.
     /// </summary>
     private static readonly string[] RetiredBootOverrideNames =
@@ -66,13 +66,13 @@ internal sealed class AdvancedOptimizer
             return;
         }
 
-        RestoreMemoryCompressionOwnership(shouldAbort);
+        RestoreRetiredMemoryCompressionOverride(shouldAbort);
         if (AbortRequested(shouldAbort))
         {
             return;
         }
 
-        var removed = ApplyBootPerformanceTweaks(shouldAbort);
+        var removed = RemoveRetiredBootOverrides(shouldAbort);
         if (AbortRequested(shouldAbort))
         {
             return;
@@ -106,7 +106,7 @@ internal sealed class AdvancedOptimizer
         }
     }
 
-    private void RestoreMemoryCompressionOwnership(Func<bool>? shouldAbort)
+    private void RestoreRetiredMemoryCompressionOverride(Func<bool>? shouldAbort)
     {
         if (AbortRequested(shouldAbort))
         {
@@ -178,7 +178,7 @@ internal sealed class AdvancedOptimizer
         }
     }
 
-    private int ApplyBootPerformanceTweaks(Func<bool>? shouldAbort)
+    private int RemoveRetiredBootOverrides(Func<bool>? shouldAbort)
     {
         var removed = 0;
 
@@ -236,7 +236,7 @@ internal sealed class AdvancedOptimizer
             return;
         }
 
-        ApplyBootPerformanceTweaks(shouldAbort);
+        RemoveRetiredBootOverrides(shouldAbort);
         if (AbortRequested(shouldAbort))
         {
             return;

@@ -14,7 +14,7 @@ internal sealed class RegistryValueBackupSetting
     public int    DwordValue { get; set; }
     public long   LongValue  { get; set; }
     public string StringValue { get; set; } = "";
-    public System.Collections.Generic.List<string> StringValues { get; set; } = new System.Collections.Generic.List<string>();
+    public List<string> StringValues { get; set; } = new List<string>();
     public string BytesValue { get; set; } = "";
 
     public string AppliedKind        { get; set; } = "";

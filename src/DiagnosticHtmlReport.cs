@@ -416,12 +416,12 @@ pre{border:1px solid var(--line);background:rgba(9,19,33,.72);font-family:"Casca
         int verificationCount, int restoreRecordCount, int attentionCount)
     {
         int applied = items.Count(item => item.Status == OptimizationReceiptStatus.Applied);
-        int unchangedOrReference = items.Count(item => item.Status is OptimizationReceiptStatus.Optimal
+        int checkedItemCount = items.Count(item => item.Status is OptimizationReceiptStatus.Optimal
             or OptimizationReceiptStatus.Applied or OptimizationReceiptStatus.Warning);
         // When no checked count is supplied, the number of Optimal, Applied and Warning items
         // stands in for it. For example, items Optimal, Applied, Warning and NotApplicable give 3.
         // NotApplicable and Informational items are never counted here.
-        int verifiedCount = verificationCount > 0 ? verificationCount : unchangedOrReference;
+        int verifiedCount = verificationCount > 0 ? verificationCount : checkedItemCount;
         // Clamped so a negative restore count never shows as a negative metric.
         int restoreCount = Math.Max(0, restoreRecordCount);
         string summary = $"""

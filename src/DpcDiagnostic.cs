@@ -50,8 +50,7 @@ internal static class DpcDiagnostic
         var sync = new object();
         TraceEventSession? session = null;
         Task? eventTask = null;
-        object? eventFailure = null;
-        var elapsed = 0;
+        Exception? eventFailure = null;
 
         // Runs on the ETW callback thread while the report side may take a snapshot, so every
         // update happens under sync. A first sample for a routine starts from the all-zero default
@@ -90,14 +89,14 @@ internal static class DpcDiagnostic
                 if (image.Length == 0) return;
                 var baseAddress = data.ImageBase;
                 // Range is [ImageBase, ImageBase + ImageSize); Resolve treats end as exclusive.
-                lock (sync) modules.Add((baseAddress, (ulong)(baseAddress + (ulong)data.ImageSize), image));
+                lock (sync) modules.Add((baseAddress, baseAddress + (ulong)data.ImageSize, image));
             };
             session.Source.Kernel.ImageDCStart += data =>
             {
                 var image = Path.GetFileName(data.FileName.Replace('\\', '/'));
                 if (image.Length == 0) return;
                 var baseAddress = data.ImageBase;
-                lock (sync) modules.Add((baseAddress, (ulong)(baseAddress + (ulong)data.ImageSize), image));
+                lock (sync) modules.Add((baseAddress, baseAddress + (ulong)data.ImageSize, image));
             };
             // 측정 도중에는 이미 로드된 모듈의 DCStart를 이벤트로 제공하지 않으므로 종료 시 세션 모듈도 조회한다.
             session.Source.Kernel.ImageDCStop += data =>
@@ -105,7 +104,7 @@ internal static class DpcDiagnostic
                 var image = Path.GetFileName(data.FileName.Replace('\\', '/'));
                 if (image.Length == 0) return;
                 var baseAddress = data.ImageBase;
-                lock (sync) modules.Add((baseAddress, (ulong)(baseAddress + (ulong)data.ImageSize), image));
+                lock (sync) modules.Add((baseAddress, baseAddress + (ulong)data.ImageSize, image));
             };
             // Process blocks until the session stops, so it runs off the caller's thread; stopping
             // the session is what makes it return.
@@ -118,7 +117,7 @@ internal static class DpcDiagnostic
             // Whole seconds only: a duration of 0.9 s gives zero iterations and ends collection at
             // once.
             var totalSeconds = (int)duration.TotalSeconds;
-            for (elapsed = 0; elapsed < totalSeconds; elapsed++)
+            for (var elapsed = 0; elapsed < totalSeconds; elapsed++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var remaining = totalSeconds - elapsed;

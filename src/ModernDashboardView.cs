@@ -151,8 +151,8 @@ internal sealed class ModernDashboardView : UserControl
         // Both rectangles are taken in screen coordinates so controls nested several panels deep
         // can be compared with this view directly; a control scrolled partly out of view counts as
         // outside.
-        Rectangle parentRect = control.RectangleToScreen(control.ClientRectangle);
-        return RectangleToScreen(ClientRectangle).Contains(parentRect);
+        Rectangle controlBounds = control.RectangleToScreen(control.ClientRectangle);
+        return RectangleToScreen(ClientRectangle).Contains(controlBounds);
     }
 
     /// <summary>
@@ -213,7 +213,7 @@ internal sealed class ModernDashboardView : UserControl
         DetailLabel.ForeColor = ModernUiTheme.Secondary;
         // In high-contrast mode only system text colours are used for the labels and the card fill
         // is left as it was, so the theme stays readable.
-        if (System.Windows.Forms.SystemInformation.HighContrast)
+        if (SystemInformation.HighContrast)
         {
             StatusLabel.ForeColor = SystemColors.WindowText;
             DetailLabel.ForeColor = SystemColors.GrayText;
@@ -223,17 +223,17 @@ internal sealed class ModernDashboardView : UserControl
             StatusLabel.ForeColor = tone switch
             {
                 DashboardTone.Ready => Color.FromArgb(74, 222, 128),
-                DashboardTone.Game => Color.FromArgb(74, 222, 128),
-                DashboardTone.Warning => Color.FromArgb(251, 191, 36),
+                DashboardTone.Game => ModernUiTheme.Game,
+                DashboardTone.Warning => ModernUiTheme.Warning,
                 DashboardTone.Error => Color.FromArgb(251, 113, 133),
                 DashboardTone.Off => Color.FromArgb(148, 163, 184),
                 DashboardTone.Busy => Color.FromArgb(96, 165, 250),
                 _ => Color.FromArgb(203, 213, 225)
             };
-            DetailLabel.ForeColor = tone is DashboardTone.Ready or DashboardTone.Game ? Color.FromArgb(187, 247, 208) : Color.FromArgb(184, 196, 219);
+            DetailLabel.ForeColor = tone is DashboardTone.Ready or DashboardTone.Game ? Color.FromArgb(187, 247, 208) : ModernUiTheme.Secondary;
             if (tone == DashboardTone.Game)
             {
-                _statusCard.AccentColor = Color.FromArgb(74, 222, 128);
+                _statusCard.AccentColor = ModernUiTheme.Game;
             }
             _statusCard.FillColor = tone switch
             {
@@ -307,8 +307,8 @@ internal sealed class ModernDashboardView : UserControl
             TextAlign = ContentAlignment.TopLeft
         }, 0, 1);
         layout.Controls.Add(title, 0, 0);
-        ((ModernCheckBox)AlwaysOnTopCheck).AutoSize = false;
-        ((ModernCheckBox)AlwaysOnTopCheck).Dock = DockStyle.Fill;
+        AlwaysOnTopCheck.AutoSize = false;
+        AlwaysOnTopCheck.Dock = DockStyle.Fill;
         AlwaysOnTopCheck.Text = "항상 위";
         AlwaysOnTopCheck.ForeColor = ModernUiTheme.Secondary;
         AlwaysOnTopCheck.CheckAlign = ContentAlignment.MiddleLeft;
@@ -343,7 +343,7 @@ internal sealed class ModernDashboardView : UserControl
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 63F));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 37F));
 
-        var text = new TableLayoutPanel
+        var textPanel = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
             ColumnCount = 1,
@@ -351,10 +351,10 @@ internal sealed class ModernDashboardView : UserControl
             Margin = Padding.Empty,
             BackColor = Color.Transparent
         };
-        text.RowStyles.Add(new RowStyle(SizeType.Absolute, 21F));
-        text.RowStyles.Add(new RowStyle(SizeType.Absolute, 35F));
-        text.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-        text.Controls.Add(new Label
+        textPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 21F));
+        textPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 35F));
+        textPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+        textPanel.Controls.Add(new Label
         {
             Dock = DockStyle.Fill,
             Text = "최적화 상태",
@@ -372,7 +372,7 @@ internal sealed class ModernDashboardView : UserControl
         // Status and detail text end with an ellipsis instead of wrapping or being clipped,
         // because the row heights are fixed.
         StatusLabel.AutoEllipsis = true;
-        text.Controls.Add(StatusLabel, 0, 1);
+        textPanel.Controls.Add(StatusLabel, 0, 1);
         DetailLabel.Dock = DockStyle.Fill;
         DetailLabel.AutoSize = false;
         DetailLabel.Text = "저장된 최적화 상태를 확인하고 있습니다.";
@@ -381,13 +381,13 @@ internal sealed class ModernDashboardView : UserControl
         DetailLabel.TextAlign = ContentAlignment.TopLeft;
         DetailLabel.AutoEllipsis = true;
         DetailLabel.Cursor = Cursors.Hand;
-        text.Controls.Add(DetailLabel, 0, 2);
+        textPanel.Controls.Add(DetailLabel, 0, 2);
         MainToggle.Dock = DockStyle.Fill;
         MainToggle.Margin = new Padding(10, 8, 0, 8);
         // Tab index 0 makes the main toggle the first focus stop.
         MainToggle.TabIndex = 0;
 
-        layout.Controls.Add(text, 0, 0);
+        layout.Controls.Add(textPanel, 0, 0);
         layout.Controls.Add(MainToggle, 1, 0);
         card.Controls.Add(layout);
         return card;
